@@ -1,0 +1,471 @@
+using System.Runtime.InteropServices;
+
+internal partial class Module1
+{
+    /// <summary>
+    /// BadMessageRecv's constructor: class number 1.
+    /// </summary>
+    internal static unsafe BadMessageRecv* sj(BadMessageRecv* self)
+    {
+        *(int*)self = 1;
+        return self;
+    }
+
+    /// <summary>
+    /// The running service manager's handler for an id, or null.
+    /// </summary>
+    internal static unsafe al* rz(int msg_id)
+    {
+        if (g_service_manager == null)
+        {
+            return null;
+        }
+        return FindServiceHandler(g_service_manager, msg_id);
+    }
+
+    /// <summary>
+    /// The service manager: class number 10 and an empty map of message id to handler.
+    /// </summary>
+    internal static unsafe SandboxPIServiceManager* ServiceManagerInit(SandboxPIServiceManager* self)
+    {
+        *(int*)self = 10;
+        MapInit((std.ca*)((nint)self + 4));
+        return self;
+    }
+
+    /// <summary>
+    /// The handler for a message id: found in the map or, the first time a service's request id
+    /// is asked for, created and added at the lower bound. Ids with no service give null.
+    /// </summary>
+    internal static unsafe al* FindServiceHandler(SandboxPIServiceManager* self, int msg_id)
+    {
+        std.ca* map = (std.ca*)((nint)self + 4);
+        std.cb where;
+        std.cb end;
+        std.cr pair;
+        MapLowerBound(map, &where, &msg_id);
+        if (TreeIteratorEqual((std.ae*)&where, (std.ae*)MapEnd(map, &end)) || KeyLess((std.af*)map, &msg_id, PairKey(MapIteratorArrow(&where))))
+        {
+            al* handler = ServiceCreate(msg_id);
+            if (handler == null)
+            {
+                return null;
+            }
+            PairInit(&pair, &msg_id, &handler);
+            MapInsertAt(map, &where, *(std.ae*)&where, &pair);
+        }
+        return (al*)*(int*)((nint)MapIteratorArrow(&where) + 4);
+    }
+
+    /// <summary>
+    /// Constructs the service for a request id: its class number (2 to 9) at 0. Each reply id is
+    /// its request id + 1.
+    /// </summary>
+    internal static unsafe al* ServiceCreate(int msg_id)
+    {
+        int classNumber;
+        switch (msg_id)
+        {
+        case 100: classNumber = 2; break;
+        case 102: classNumber = 3; break;
+        case 104: classNumber = 4; break;
+        case 106: classNumber = 5; break;
+        case 108: classNumber = 6; break;
+        case 110: classNumber = 7; break;
+        case 112: classNumber = 8; break;
+        case 114: classNumber = 9; break;
+        default: return null;
+        }
+        al* service = (al*)@new(8);
+        *(int*)service = classNumber;
+        return service;
+    }
+
+    /// <summary>
+    /// The message handlers' OnMessage: the class number picks the class's method.
+    /// </summary>
+    internal static unsafe uint HandlerOnMessage(al* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        switch (*(int*)self)
+        {
+        case 2: return ServiceOnMessage((PluginCanRunSvc*)self, msg_id, ch, args, count);
+        case 3: return ServiceOnMessage((ShowWelcomePageSvc*)self, msg_id, ch, args, count);
+        case 4: return ServiceOnMessage((ShowAboutDialogSvc*)self, msg_id, ch, args, count);
+        case 5: return ServiceOnMessage((SaveToSharePointSvc*)self, msg_id, ch, args, count);
+        case 6: return ServiceOnMessage((UrlIsAValidSharePointLocationSvc*)self, msg_id, ch, args, count);
+        case 7: return ServiceOnMessage((ThereIsALocalLocationSvc*)self, msg_id, ch, args, count);
+        case 8: return ServiceOnMessage((OpenFromExplorerAppSvc*)self, msg_id, ch, args, count);
+        case 9: return ServiceOnMessage((LaunchUrlSvc*)self, msg_id, ch, args, count);
+        default: return BadMessageOnMessage((BadMessageRecv*)self, msg_id, ch, args, count);
+        }
+    }
+
+    /// <summary>
+    /// The window handle a call carries: a pointer argument.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGetPointer(ipc.WireType* wt, void** value)
+    {
+        if (MultiTypeGetId((ipc.MultiType*)wt) != (int)ipc.ArgType.Pointer)
+        {
+            return false;
+        }
+        *value = WireTypeGetPointer(wt);
+        return true;
+    }
+
+    /// <summary>
+    /// A URL or path: a wide string argument, constructed into value.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGetWideString(ipc.WireType* wt, std.ak* value)
+    {
+        if (MultiTypeGetId((ipc.MultiType*)wt) != (int)ipc.ArgType.WideString)
+        {
+            return false;
+        }
+        WireTypeGetWideString(wt, value);
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(an* self, void** value)
+    {
+        return ArgumentGetPointer((ipc.WireType*)*(int*)self, value);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(ao* self, void** value)
+    {
+        return ArgumentGetPointer((ipc.WireType*)*(int*)self, value);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(ap* self, void** value)
+    {
+        return ArgumentGetPointer((ipc.WireType*)*(int*)self, value);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(aq* self, std.ak* value)
+    {
+        return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(ar* self, std.ak* value)
+    {
+        return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(at* self, std.ak* value)
+    {
+        return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(au* self, std.ak* value)
+    {
+        return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ArgumentGet(av* self, std.ak* value)
+    {
+        return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
+    }
+
+    /// <summary>
+    /// Each call takes one argument. A wrong count goes to HandlerAcceptsMessage and a wrong
+    /// type to HandlerAcceptsReply; unless the handler accepts the message anyway, the answer is
+    /// the not-handled status, which ends the channel.
+    /// </summary>
+    internal static unsafe uint zm(ipc.bc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        an argument;
+        void* window;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &window))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCall(ch, msg_id, &PluginCanRun, window);
+    }
+
+    internal static unsafe uint zn(ipc.bf* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        ao argument;
+        void* window;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &window))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCall(ch, msg_id, &ShowWelcomePage, window);
+    }
+
+    internal static unsafe uint zo(ipc.bi* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        ap argument;
+        void* window;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &window))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCall(ch, msg_id, &ShowAboutDialog, window);
+    }
+
+    internal static unsafe uint zp(ipc.bl* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        aq argument;
+        std.ak path;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &path))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCallText(ch, msg_id, &SaveToSharePoint, &path);
+    }
+
+    internal static unsafe uint zq(ipc.bo* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        ar argument;
+        std.ak url;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &url))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCallText(ch, msg_id, &UrlIsAValidSharePointLocation, &url);
+    }
+
+    internal static unsafe uint zr(ipc.br* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        at argument;
+        std.ak url;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &url))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCallText(ch, msg_id, &ThereIsALocalLocation, &url);
+    }
+
+    internal static unsafe uint zs(ipc.bu* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        au argument;
+        std.ak path;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &path))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCallText(ch, msg_id, &OpenFromExplorerApp, &path);
+    }
+
+    internal static unsafe uint zt(ipc.bx* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    {
+        av argument;
+        std.ak url;
+        if (count != 1)
+        {
+            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        ArgumentInit(&argument, args[0]);
+        if (!ArgumentGet(&argument, &url))
+        {
+            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+        }
+        return ServiceCallText(ch, msg_id, &LaunchUrl, &url);
+    }
+
+    /// <summary>
+    /// Passes a URL or path to the server as a BSTR. The string is released here.
+    /// </summary>
+    internal static unsafe uint ServiceCallText(ipc.am* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, std.ak* text)
+    {
+        _bstr_t bstr;
+        ushort* wide = SysAllocStringByteLen((sbyte*)WideStringCStr(text), WideStringSize(text) * 2);
+        *(int*)&bstr = (int)BstrDataInit((_bstr_t.Data_t*)BstrDataAllocate(12), wide, false);
+        WideStringTidy(text, true, 0);
+        uint status = ServiceCall(ch, msg_id, method, (void*)BstrGetWide(&bstr));
+        BstrRelease(&bstr);
+        return status;
+    }
+
+    /// <summary>
+    /// Calls one IVelviZoComServer method on a new instance of the server and answers with the
+    /// reply id (msg_id + 1) and one int: the method's result, or the code of the COM error it
+    /// raised.
+    /// </summary>
+    internal static unsafe uint ServiceCall(ipc.am* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, void* argument)
+    {
+        az server;
+        int result;
+        try
+        {
+            // CLSCTX_LOCAL_SERVER: the server is a program of its own.
+            ComPtrInit(&server, ServerClassId(), null, 4);
+            result = method(ComPtrGet(&server), argument);
+        }
+        catch (ComErrorException error)
+        {
+            fixed (_com_error* code = &error.Error)
+            {
+                result = ComErrorGetCode(code);
+            }
+        }
+        finally
+        {
+            ComPtrRelease(&server);
+        }
+        return ChannelSend(ch, msg_id + 1, result);
+    }
+
+    /// <summary>
+    /// Creates the object and makes sure its server runs.
+    /// </summary>
+    internal static unsafe int zk(az* self, _GUID* clsid, IUnknown* pOuter, uint dwClsContext)
+    {
+        void* server = null;
+        int hr = CoCreateInstance(clsid, pOuter, dwClsContext, acb(), &server);
+        if (hr >= 0)
+        {
+            *(int*)self = (int)server;
+            hr = OleRun((IUnknown*)server);
+        }
+        return hr;
+    }
+
+    internal static unsafe az* zj(az* self, int p)
+    {
+        if (p != 0)
+        {
+            ((delegate* unmanaged[Stdcall]<void*, uint>)(*(void***)p)[1])((void*)p);
+        }
+        zl(self);
+        *(int*)self = p;
+        return self;
+    }
+
+    internal static unsafe void zl(az* self)
+    {
+        void* server = (void*)*(int*)self;
+        if (server != null)
+        {
+            *(int*)self = 0;
+            ((delegate* unmanaged[Stdcall]<void*, uint>)(*(void***)server)[2])(server);
+        }
+    }
+
+    internal static unsafe _GUID* s_serverGuids;
+
+    /// <summary>
+    /// The server's class id and, after it, IVelviZoComServer's interface id, in native memory.
+    /// </summary>
+    internal static unsafe _GUID* ServerClassId()
+    {
+        if (s_serverGuids == null)
+        {
+            _GUID* guids = (_GUID*)@new(32);
+            *(global::System.Guid*)guids = new global::System.Guid("e80285fc-09f5-46dc-ba1a-6b87520f2062");
+            *(global::System.Guid*)(guids + 1) = new global::System.Guid("8bff6425-405a-4d3d-9389-93f3f89744dc");
+            s_serverGuids = guids;
+        }
+        return s_serverGuids;
+    }
+
+    internal static unsafe _GUID* acb()
+    {
+        return ServerClassId() + 1;
+    }
+
+    /// <summary>
+    /// Calls a method of the form HRESULT Method(argument, int* result) through the object's
+    /// native vtable. A failed HRESULT raises the COM error.
+    /// </summary>
+    internal static unsafe int ServerInvoke(global::VelviZoCom.IVelviZoComServer* self, int slot, void* argument)
+    {
+        int result = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<void*, void*, int*, int>)(*(void***)self)[slot])(self, argument, &result);
+        if (hr < 0)
+        {
+            _com_issue_errorex(hr, (IUnknown*)self, acb());
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// IVelviZoComServer's methods follow IUnknown's three. PluginCanRun is the product's licence
+    /// check: whether the plug-in may run.
+    /// </summary>
+    internal static unsafe int PluginCanRun(global::VelviZoCom.IVelviZoComServer* self, void* window)
+    {
+        return ServerInvoke(self, 3, window);
+    }
+
+    internal static unsafe int ShowWelcomePage(global::VelviZoCom.IVelviZoComServer* self, void* window)
+    {
+        return ServerInvoke(self, 4, window);
+    }
+
+    internal static unsafe int ShowAboutDialog(global::VelviZoCom.IVelviZoComServer* self, void* window)
+    {
+        return ServerInvoke(self, 5, window);
+    }
+
+    internal static unsafe int SaveToSharePoint(global::VelviZoCom.IVelviZoComServer* self, void* path)
+    {
+        return ServerInvoke(self, 6, path);
+    }
+
+    internal static unsafe int UrlIsAValidSharePointLocation(global::VelviZoCom.IVelviZoComServer* self, void* url)
+    {
+        return ServerInvoke(self, 7, url);
+    }
+
+    internal static unsafe int ThereIsALocalLocation(global::VelviZoCom.IVelviZoComServer* self, void* url)
+    {
+        return ServerInvoke(self, 8, url);
+    }
+
+    internal static unsafe int OpenFromExplorerApp(global::VelviZoCom.IVelviZoComServer* self, void* path)
+    {
+        return ServerInvoke(self, 9, path);
+    }
+
+    internal static unsafe int LaunchUrl(global::VelviZoCom.IVelviZoComServer* self, void* url)
+    {
+        return ServerInvoke(self, 10, url);
+    }
+}
