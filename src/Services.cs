@@ -177,22 +177,23 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Each call takes one argument. A wrong count goes to HandlerAcceptsMessage and a wrong
-    /// type to HandlerAcceptsReply; unless the handler accepts the message anyway, the answer is
-    /// the not-handled status, which ends the channel.
+    /// Each call takes one argument. A wrong count goes to HandlerAcceptsMessage and a wrong type
+    /// to HandlerAcceptsReply; unless the handler accepts the message anyway, the answer is the
+    /// not-handled status, which ends the channel.
     /// </summary>
+    internal static unsafe uint ArgumentsRejected(MessageHandler* service, int msg_id, int count)
+    {
+        bool accepted = count != 1 ? HandlerAcceptsMessage(service, msg_id) : HandlerAcceptsReply(service, msg_id);
+        return accepted ? 0 : uint.MaxValue;
+    }
+
     internal static unsafe uint zm(ipc.bc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         an argument;
         void* window;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &window))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &window))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCall(ch, msg_id, &PluginCanRun, window);
     }
@@ -201,14 +202,9 @@ internal partial class Module1
     {
         ao argument;
         void* window;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &window))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &window))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCall(ch, msg_id, &ShowWelcomePage, window);
     }
@@ -217,14 +213,9 @@ internal partial class Module1
     {
         ap argument;
         void* window;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &window))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &window))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCall(ch, msg_id, &ShowAboutDialog, window);
     }
@@ -233,14 +224,9 @@ internal partial class Module1
     {
         aq argument;
         std.ak path;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &path))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &path))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCallText(ch, msg_id, &SaveToSharePoint, &path);
     }
@@ -249,14 +235,9 @@ internal partial class Module1
     {
         ar argument;
         std.ak url;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &url))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCallText(ch, msg_id, &UrlIsAValidSharePointLocation, &url);
     }
@@ -265,14 +246,9 @@ internal partial class Module1
     {
         at argument;
         std.ak url;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &url))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCallText(ch, msg_id, &ThereIsALocalLocation, &url);
     }
@@ -281,14 +257,9 @@ internal partial class Module1
     {
         au argument;
         std.ak path;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &path))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &path))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCallText(ch, msg_id, &OpenFromExplorerApp, &path);
     }
@@ -297,14 +268,9 @@ internal partial class Module1
     {
         av argument;
         std.ak url;
-        if (count != 1)
+        if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
-            return HandlerAcceptsMessage((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
-        }
-        ArgumentInit(&argument, args[0]);
-        if (!ArgumentGet(&argument, &url))
-        {
-            return HandlerAcceptsReply((MessageHandler*)((nint)self - 5), msg_id) ? 0 : uint.MaxValue;
+            return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
         }
         return ServiceCallText(ch, msg_id, &LaunchUrl, &url);
     }
