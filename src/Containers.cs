@@ -314,8 +314,6 @@ internal partial class Module1
         *(int*)((nint)self + 4) = 0;
         head = TreeBuyHeadNode((std.cn*)self);
         *(int*)((nint)self + 4) = (int)head;
-        *NodeColor(head) = 1;
-        *NodeIsNil(head) = 1;
         *NodeLeft(head) = head;
         *NodeParent(head) = head;
         *NodeRight(head) = head;
@@ -335,6 +333,8 @@ internal partial class Module1
     internal static unsafe std.co._Node* aga(std.cn* self, std.cr* _Val)
     {
         std.co._Node* node = TreeBuyHeadNode(self);
+        *NodeColor(node) = 0;
+        *NodeIsNil(node) = 0;
         PairAllocatorConstruct((std.cm*)((nint)self + 13), NodeValue(node), _Val);
         return node;
     }

@@ -352,6 +352,7 @@ internal partial class Module1
             // The file name is the simple assembly name plus ".dll"; version, culture and public
             // key token in the request are ignored.
             path = global::System.IO.Path.Combine(global::System.IO.Path.GetFullPath(installKey.GetValue("Path", null).ToString()), string.Concat(requested.Name, ".dll"));
+            installKey.Close();
             // Only these name families load from the install folder. "telerik" is matched without
             // regard to case, while the other three substrings are case-sensitive.
             if (requested.Name.Contains("ServiceProxyClass") || requested.Name.ToLower().Contains("telerik") || requested.Name.Contains("VelviZoCom") || requested.Name.Contains("XmlSerializers"))
@@ -975,13 +976,16 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Shares the other wrapper's data block and bumps its reference count; no string copy is made.
+    /// Shares the other wrapper's data block and bumps its reference count, releasing the block it
+    /// held; no string copy is made.
     /// </summary>
     [SpecialName]
     internal static unsafe _bstr_t* BstrAssign(_bstr_t* self, _bstr_t* s)
     {
-        *(int*)self = *(int*)s;
-        BstrAddRef(self);
+        int data = *(int*)s;
+        BstrAddRef(s);
+        BstrFree(self);
+        *(int*)self = data;
         return self;
     }
 
@@ -2818,8 +2822,8 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The head node's links point at the head pointer already stored at offset 4. Its color and
-    /// is-nil bytes are cleared here.
+    /// The head node's links point at the head pointer already stored at offset 4. It is marked
+    /// black and nil, so tree walks stop at it.
     /// </summary>
     internal static unsafe std.co._Node* TreeBuyHeadNode(std.cn* self)
     {
@@ -2827,8 +2831,8 @@ internal partial class Module1
         *(int*)NodeLeft(node) = *(int*)((nint)self + 4);
         *(int*)NodeParent(node) = *(int*)((nint)self + 4);
         *(int*)NodeRight(node) = *(int*)((nint)self + 4);
-        *NodeColor(node) = 0;
-        *NodeIsNil(node) = 0;
+        *NodeColor(node) = 1;
+        *NodeIsNil(node) = 1;
         return node;
     }
 
