@@ -100,7 +100,7 @@ internal static class Client
                 Module1.WideStringTidy(&text, false, 0);
                 fixed (char* chars = value)
                 {
-                    Module1.yl(&text, (ushort*)chars, (uint)value.Length);
+                    Module1.WideStringAssign(&text, (ushort*)chars, (uint)value.Length);
                 }
                 Module1.EncoderAddWideString(&encoder, &text, (int)ipc.ArgType.WideString);
                 Module1.WideStringTidy(&text, true, 0);

@@ -97,14 +97,14 @@ internal partial class Module1
     {
         int size = DecoderReadInt(self);
         sbyte* data = DecoderReadData(self, size);
-        wc((std.aj*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 4), data, (uint)size);
+        StringAssign((std.aj*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 4), data, (uint)size);
     }
 
     internal static unsafe void ais(ipc.cz* self, int type)
     {
         int size = DecoderReadInt(self);
         ushort* data = (ushort*)DecoderReadData(self, size * 2);
-        yl((std.ak*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 32), data, (uint)size);
+        WideStringAssign((std.ak*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 32), data, (uint)size);
     }
 
     internal static unsafe void ain(std.da* self)

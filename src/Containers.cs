@@ -5,18 +5,18 @@ internal partial class Module1
     /// <summary>
     /// npos of narrow strings: as a count it means "to the end", as a result "not found".
     /// </summary>
-    internal static readonly uint ok = uint.MaxValue;
+    internal static readonly uint StringNpos = uint.MaxValue;
 
     /// <summary>
     /// npos of wide strings.
     /// </summary>
-    internal static readonly uint oj = uint.MaxValue;
+    internal static readonly uint WideStringNpos = uint.MaxValue;
 
     /// <summary>
     /// The characters: the heap block at 0 once the capacity at 20 reaches 16, else the buffer
     /// inside the object.
     /// </summary>
-    internal static unsafe sbyte* yh(std.aj* self)
+    internal static unsafe sbyte* StringPtr(std.aj* self)
     {
         if (16 <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -25,15 +25,10 @@ internal partial class Module1
         return (sbyte*)self;
     }
 
-    internal static unsafe sbyte* aow(std.aj* self)
-    {
-        return yh(self);
-    }
-
     /// <summary>
     /// Wide characters: inline while the capacity is under 8.
     /// </summary>
-    internal static unsafe ushort* yn(std.ak* self)
+    internal static unsafe ushort* WideStringPtr(std.ak* self)
     {
         if (8 <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -42,59 +37,49 @@ internal partial class Module1
         return (ushort*)self;
     }
 
-    internal static unsafe ushort* aox(std.ak* self)
-    {
-        return yn(self);
-    }
-
     /// <summary>
     /// Sets the size and writes the terminating zero after it.
     /// </summary>
-    internal static unsafe void yd(std.aj* self, uint _Newsize)
+    internal static unsafe void StringSetSize(std.aj* self, uint _Newsize)
     {
         *(int*)((nint)self + 16) = (int)_Newsize;
-        yh(self)[_Newsize] = 0;
+        StringPtr(self)[_Newsize] = 0;
     }
 
-    internal static unsafe void aar(std.ak* self, uint _Newsize)
+    internal static unsafe void WideStringSetSize(std.ak* self, uint _Newsize)
     {
         *(int*)((nint)self + 16) = (int)_Newsize;
-        yn(self)[_Newsize] = 0;
-    }
-
-    internal static unsafe std.aj* wc(std.aj* self, std.aj* _Right)
-    {
-        return StringAssignAll(self, _Right);
+        WideStringPtr(self)[_Newsize] = 0;
     }
 
     /// <summary>
     /// Assigns _Count chars from _Ptr, zero bytes included. A pointer into this string's own
     /// characters goes through StringAssignRange, which handles the overlap.
     /// </summary>
-    internal static unsafe std.aj* wc(std.aj* self, sbyte* _Ptr, uint _Count)
+    internal static unsafe std.aj* StringAssign(std.aj* self, sbyte* _Ptr, uint _Count)
     {
         if (StringInside(self, _Ptr))
         {
-            return StringAssignRange(self, self, (uint)((nint)_Ptr - (nint)yh(self)), _Count);
+            return StringAssignRange(self, self, (uint)((nint)_Ptr - (nint)StringPtr(self)), _Count);
         }
         if (StringGrow(self, _Count, false))
         {
-            NarrowCopy(yh(self), _Ptr, _Count);
-            yd(self, _Count);
+            NarrowCopy(StringPtr(self), _Ptr, _Count);
+            StringSetSize(self, _Count);
         }
         return self;
     }
 
-    internal static unsafe std.ak* yl(std.ak* self, ushort* _Ptr, uint _Count)
+    internal static unsafe std.ak* WideStringAssign(std.ak* self, ushort* _Ptr, uint _Count)
     {
         if (WideStringInside(self, _Ptr))
         {
-            return WideStringAssignRange(self, self, (uint)(((nint)_Ptr - (nint)yn(self)) >> 1), _Count);
+            return WideStringAssignRange(self, self, (uint)(((nint)_Ptr - (nint)WideStringPtr(self)) >> 1), _Count);
         }
         if (WideStringGrow(self, _Count, false))
         {
-            WideCopy(yn(self), _Ptr, _Count);
-            aar(self, _Count);
+            WideCopy(WideStringPtr(self), _Ptr, _Count);
+            WideStringSetSize(self, _Count);
         }
         return self;
     }
@@ -102,13 +87,13 @@ internal partial class Module1
     /// <summary>
     /// Constructs the string at self as a copy of _Right.
     /// </summary>
-    internal static unsafe std.aj* wg(std.aj* self, std.aj* _Right)
+    internal static unsafe std.aj* StringCopyInit(std.aj* self, std.aj* _Right)
     {
         StringTidy(self, false, 0);
         return StringAssignAll(self, _Right);
     }
 
-    internal static unsafe std.ak* wn(std.ak* self, std.ak* _Right)
+    internal static unsafe std.ak* WideStringCopyInit(std.ak* self, std.ak* _Right)
     {
         WideStringTidy(self, false, 0);
         return WideStringAssignAll(self, _Right);
@@ -118,66 +103,66 @@ internal partial class Module1
     /// Moves the characters to a heap block for at least _Newsize chars, rounded up to 16n - 1,
     /// keeping the first _Oldlen of them.
     /// </summary>
-    internal static unsafe void aak(std.aj* self, uint _Newsize, uint _Oldlen)
+    internal static unsafe void StringReallocate(std.aj* self, uint _Newsize, uint _Oldlen)
     {
         uint capacity = _Newsize | 15;
         sbyte* buffer = CharAllocatorAllocate((std.cd*)((nint)self + 24), capacity + 1);
         if (0 < _Oldlen)
         {
-            NarrowCopy(buffer, yh(self), _Oldlen);
+            NarrowCopy(buffer, StringPtr(self), _Oldlen);
         }
         StringTidy(self, true, 0);
         *(int*)self = (int)buffer;
         *(int*)((nint)self + 20) = (int)capacity;
-        yd(self, _Oldlen);
+        StringSetSize(self, _Oldlen);
     }
 
     /// <summary>
-    /// Wide counterpart of aak; capacities are 8n - 1.
+    /// Wide counterpart of StringReallocate; capacities are 8n - 1.
     /// </summary>
-    internal static unsafe void aby(std.ak* self, uint _Newsize, uint _Oldlen)
+    internal static unsafe void WideStringReallocate(std.ak* self, uint _Newsize, uint _Oldlen)
     {
         uint capacity = _Newsize | 7;
         ushort* buffer = WideCharAllocatorAllocate((std.ce*)((nint)self + 24), capacity + 1);
         if (0 < _Oldlen)
         {
-            WideCopy(buffer, yn(self), _Oldlen);
+            WideCopy(buffer, WideStringPtr(self), _Oldlen);
         }
         WideStringTidy(self, true, 0);
         *(int*)self = (int)buffer;
         *(int*)((nint)self + 20) = (int)capacity;
-        aar(self, _Oldlen);
+        WideStringSetSize(self, _Oldlen);
     }
 
     /// <summary>
     /// The string and vector length and range errors are raised as managed exceptions.
     /// </summary>
-    internal static unsafe void aal(std.aj* self)
+    internal static unsafe void StringLengthError(std.aj* self)
     {
         throw new global::System.ArgumentException("string too long");
     }
 
-    internal static unsafe void aca(std.ak* self)
+    internal static unsafe void WideStringLengthError(std.ak* self)
     {
         throw new global::System.ArgumentException("string too long");
     }
 
-    internal static unsafe void aam(std.aj* self)
+    internal static unsafe void StringRangeError(std.aj* self)
     {
         throw new global::System.ArgumentOutOfRangeException("_Off", "invalid string position");
     }
 
-    internal static unsafe void aat(std.ak* self)
+    internal static unsafe void WideStringRangeError(std.ak* self)
     {
         throw new global::System.ArgumentOutOfRangeException("_Off", "invalid string position");
     }
 
-    internal static unsafe void za(std.ax* self)
+    internal static unsafe void PtrVectorLengthError(std.ax* self)
     {
         throw new global::System.ArgumentException("vector<T> too long");
     }
 
-    internal static unsafe void ajp(std.da* self)
+    internal static unsafe void IntVectorLengthError(std.da* self)
     {
         throw new global::System.ArgumentException("vector<T> too long");
     }
@@ -185,7 +170,7 @@ internal partial class Module1
     /// <summary>
     /// Empties the vector and keeps its storage.
     /// </summary>
-    internal static unsafe void ww(std.ax* self)
+    internal static unsafe void PtrVectorClear(std.ax* self)
     {
         PtrVectorOrphanRange(self, (void**)*(int*)self, (void**)*(int*)((nint)self + 4));
         PtrVectorDestroyRange(self, (void**)*(int*)self, (void**)*(int*)((nint)self + 4));
@@ -195,7 +180,7 @@ internal partial class Module1
     /// <summary>
     /// Moves the elements to new storage of exactly _Count slots and frees the old storage.
     /// </summary>
-    internal static unsafe void wr(std.ax* self, uint _Count)
+    internal static unsafe void PtrVectorReallocate(std.ax* self, uint _Count)
     {
         void** storage = PtrAllocatorAllocate((std.cf*)((nint)self + 12), _Count);
         uint size = PtrVectorSize(self);
@@ -209,7 +194,7 @@ internal partial class Module1
     /// <summary>
     /// Resizes to _Newsize slots; new slots are zero.
     /// </summary>
-    internal static unsafe void ws(std.ax* self, uint _Newsize)
+    internal static unsafe void PtrVectorResize(std.ax* self, uint _Newsize)
     {
         uint size = PtrVectorSize(self);
         if (size < _Newsize)
@@ -221,12 +206,12 @@ internal partial class Module1
         *(int*)((nint)self + 4) = *(int*)self + (int)(_Newsize * 4);
     }
 
-    internal static unsafe void wq(std.ax* self)
+    internal static unsafe void PtrVectorRelease(std.ax* self)
     {
         PtrVectorTidy(self);
     }
 
-    internal static unsafe void ajk(std.da* self, uint _Count)
+    internal static unsafe void IntVectorReallocate(std.da* self, uint _Count)
     {
         int* storage = IntAllocatorAllocate((std.de*)((nint)self + 12), _Count);
         uint size = IntVectorSize(self);
@@ -240,62 +225,52 @@ internal partial class Module1
     /// <summary>
     /// The allocators take their memory from the native heap, below 2 GiB.
     /// </summary>
-    internal static unsafe void** aep(uint _Count, int tag)
+    internal static unsafe void** PtrAllocate(uint _Count, int tag)
     {
         return (void**)@new(_Count * 4);
     }
 
-    internal static unsafe int* akj(uint _Count, int tag)
+    internal static unsafe int* IntAllocate(uint _Count, int tag)
     {
         return (int*)@new(_Count * 4);
     }
 
-    internal static unsafe sbyte* aet(uint _Count, int tag)
+    internal static unsafe sbyte* CharAllocate(uint _Count, int tag)
     {
         return (sbyte*)@new(_Count);
     }
 
-    internal static unsafe ushort* aez(uint _Count, int tag)
+    internal static unsafe ushort* WideCharAllocate(uint _Count, int tag)
     {
         return (ushort*)@new(_Count * 2);
     }
 
-    internal static unsafe std.co._Node* aey(uint _Count, int tag)
+    internal static unsafe std.co._Node* NodeAllocate(uint _Count, int tag)
     {
         return (std.co._Node*)@new(_Count * 24);
     }
 
-    internal static unsafe void aoy(std.cf* self, void** _Ptr, void** _Val)
+    internal static unsafe void PtrConstructInPlace(void** _Ptr, void** _Val)
     {
         *(int*)_Ptr = *(int*)_Val;
     }
 
-    internal static unsafe void afx(std.cf* self, void** _Ptr, void** _Val)
-    {
-        *(int*)_Ptr = *(int*)_Val;
-    }
-
-    internal static unsafe void agd(void** _Ptr, void** _Val)
-    {
-        *(int*)_Ptr = *(int*)_Val;
-    }
-
-    internal static unsafe void akk(std.de* self, int* _Ptr, int* _Val)
+    internal static unsafe void IntAllocatorConstruct(std.de* self, int* _Ptr, int* _Val)
     {
         *_Ptr = *_Val;
     }
 
-    internal static unsafe void afv(void** _First, uint _Count, void** _Val, std.cf* _Al, void** valueTag, std._Scalar_ptr_iterator_tag category)
+    internal static unsafe void PtrUninitFillScalar(void** _First, uint _Count, void** _Val, std.cf* _Al, void** valueTag, std._Scalar_ptr_iterator_tag category)
     {
         PtrFillN(_First, _Count, _Val);
     }
 
-    internal static unsafe void agv(std.cm* self, std.cc* _Ptr, std.cr* _Val)
+    internal static unsafe void PairConstruct(std.cm* self, std.cc* _Ptr, std.cr* _Val)
     {
         PairValueInit(_Ptr, _Val);
     }
 
-    internal static unsafe void aeu(sbyte* _Left, sbyte* _Right)
+    internal static unsafe void CharSwap(sbyte* _Left, sbyte* _Right)
     {
         sbyte value = *_Left;
         *_Left = *_Right;
@@ -321,7 +296,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe void xx(std.ca* self)
+    internal static unsafe void TreeRelease(std.ca* self)
     {
         TreeErase(self, *TreeRoot(self));
         TreeFreeHead((std.cn*)self);
@@ -330,7 +305,7 @@ internal partial class Module1
     /// <summary>
     /// A new red node holding the pair, its links at the head.
     /// </summary>
-    internal static unsafe std.co._Node* aga(std.cn* self, std.cr* _Val)
+    internal static unsafe std.co._Node* TreeBuyNode(std.cn* self, std.cr* _Val)
     {
         std.co._Node* node = TreeBuyHeadNode(self);
         *NodeColor(node) = 0;
@@ -343,7 +318,7 @@ internal partial class Module1
     /// Links _Newnode just before _Where, which must be the lower bound of its key so the order
     /// holds, restores the red-black rules, counts the node and points s at it.
     /// </summary>
-    internal static unsafe std.cb* afd(std.ca* self, std.cb* s, std.ae _Where, std.co._Node* _Newnode)
+    internal static unsafe std.cb* TreeInsertAt(std.ca* self, std.cb* s, std.ae _Where, std.co._Node* _Newnode)
     {
         std.co._Node* head = (std.co._Node*)*(int*)((nint)self + 4);
         std.co._Node* where = TreeIteratorNode((std.cq*)&_Where);
@@ -425,15 +400,15 @@ internal partial class Module1
         return s;
     }
 
-    internal static unsafe std.cy* afn(std.cy* self, std.cb* _Val1, bool* _Val2)
+    internal static unsafe std.cy* IteratorBoolPairBaseInit(std.cy* self, std.cb* _Val1, bool* _Val2)
     {
         *(int*)self = *(int*)_Val1;
         *(bool*)((nint)self + 4) = *_Val2;
         return self;
     }
 
-    internal static unsafe std.cy* agp(std.cy* self, std.cb* _Val1, bool* _Val2)
+    internal static unsafe std.cy* IteratorBoolPairBaseMoveInit(std.cy* self, std.cb* _Val1, bool* _Val2)
     {
-        return afn(self, _Val1, _Val2);
+        return IteratorBoolPairBaseInit(self, _Val1, _Val2);
     }
 }

@@ -543,12 +543,12 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void WireTypeGetString(ipc.WireType* self, std.aj* @out)
     {
-        wg(@out, (std.aj*)((nint)self + 4));
+        StringCopyInit(@out, (std.aj*)((nint)self + 4));
     }
 
     internal static unsafe void WireTypeGetWideString(ipc.WireType* self, std.ak* @out)
     {
-        wn(@out, (std.ak*)((nint)self + 32));
+        WideStringCopyInit(@out, (std.ak*)((nint)self + 32));
     }
 
     internal static unsafe void WireTypeSet(ipc.WireType* self, int v)
@@ -647,7 +647,7 @@ internal partial class Module1
         }
         else
         {
-            wc((std.aj*)((nint)self + 4), (sbyte*)*(int*)((nint)ba + 4), (uint)(*(int*)ba));
+            StringAssign((std.aj*)((nint)self + 4), (sbyte*)*(int*)((nint)ba + 4), (uint)(*(int*)ba));
         }
     }
 
@@ -658,9 +658,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool EncoderInit(ipc.Encoder* self, int count)
     {
-        ww((std.ax*)self);
-        wr((std.ax*)self, (uint)(count * 5));
-        ws((std.ax*)self, (uint)(count + 5));
+        PtrVectorClear((std.ax*)self);
+        PtrVectorReallocate((std.ax*)self, (uint)(count * 5));
+        PtrVectorResize((std.ax*)self, (uint)(count + 5));
         *(int*)((nint)self + 16) = -1;
         // Four header ints: the frame marker the decoder checks, a message id filled in later by
         // EncoderSetMessageId, the argument count, and the total size patched in by
@@ -1191,12 +1191,12 @@ internal partial class Module1
 
     internal static unsafe void MapDestroy(std.aw* self)
     {
-        xx((std.ca*)self);
+        TreeRelease((std.ca*)self);
     }
 
     internal static unsafe std.aj* StringAssign(std.aj* self, std.aj* _Right)
     {
-        return wc(self, ForwardString(_Right));
+        return StringAssignAll(self, ForwardString(_Right));
     }
 
     internal static unsafe std.aj* StringAssignCopy(std.aj* self, std.aj* _Right)
@@ -1211,12 +1211,12 @@ internal partial class Module1
 
     internal static unsafe sbyte* StringAt(std.aj* self, uint _Off)
     {
-        return (sbyte*)((nint)aow(self) + (int)_Off);
+        return (sbyte*)((nint)StringPtr(self) + (int)_Off);
     }
 
     internal static unsafe sbyte* StringCStr(std.aj* self)
     {
-        return aow(self);
+        return StringPtr(self);
     }
 
     internal static unsafe uint StringSize(std.aj* self)
@@ -1236,12 +1236,12 @@ internal partial class Module1
 
     internal static unsafe ushort* WideStringAt(std.ak* self, uint _Off)
     {
-        return (ushort*)((nint)yn(self) + (int)(_Off * 2));
+        return (ushort*)((nint)WideStringPtr(self) + (int)(_Off * 2));
     }
 
     internal static unsafe ushort* WideStringCStr(std.ak* self)
     {
-        return yn(self);
+        return WideStringPtr(self);
     }
 
     internal static unsafe uint WideStringSize(std.ak* self)
@@ -1443,7 +1443,7 @@ internal partial class Module1
 
     internal static unsafe std.aj* StringAssignAll(std.aj* self, std.aj* _Right)
     {
-        return StringAssignRange(self, _Right, 0, ok);
+        return StringAssignRange(self, _Right, 0, StringNpos);
     }
 
     /// <summary>
@@ -1455,7 +1455,7 @@ internal partial class Module1
     {
         if (StringSize(_Right) < _Roff)
         {
-            aam(self);
+            StringRangeError(self);
         }
         uint count = StringSize(_Right) - _Roff;
         if (_Count < count)
@@ -1464,22 +1464,22 @@ internal partial class Module1
         }
         if (self == _Right)
         {
-            StringErase(self, _Roff + count, ok);
+            StringErase(self, _Roff + count, StringNpos);
             StringErase(self, 0, _Roff);
         }
         else if (StringGrow(self, count, false))
         {
             // Copies into the existing buffer only after StringGrow reports a non-zero size, so an
             // empty source skips the copy.
-            NarrowCopy(yh(self), (sbyte*)((nint)aow(_Right) + (int)_Roff), count);
-            yd(self, count);
+            NarrowCopy(StringPtr(self), (sbyte*)((nint)StringPtr(_Right) + (int)_Roff), count);
+            StringSetSize(self, count);
         }
         return self;
     }
 
     internal static unsafe std.aj* StringAssignCString(std.aj* self, sbyte* _Ptr)
     {
-        return wc(self, _Ptr, NarrowLength(_Ptr));
+        return StringAssign(self, _Ptr, NarrowLength(_Ptr));
     }
 
     /// <summary>
@@ -1491,11 +1491,11 @@ internal partial class Module1
     {
         if (StringMaxSize(self) < _Newsize)
         {
-            aal(self);
+            StringLengthError(self);
         }
         if ((uint)(*(int*)((nint)self + 20)) < _Newsize)
         {
-            aak(self, _Newsize, (uint)(*(int*)((nint)self + 16)));
+            StringReallocate(self, _Newsize, (uint)(*(int*)((nint)self + 16)));
         }
         else if (_Trim && _Newsize < 16)
         {
@@ -1512,7 +1512,7 @@ internal partial class Module1
         }
         else if (_Newsize == 0)
         {
-            yd(self, 0);
+            StringSetSize(self, 0);
         }
         return 0 < _Newsize;
     }
@@ -1523,7 +1523,7 @@ internal partial class Module1
         bool result;
         // Checks whether _Ptr points into this string's current characters, for handling aliasing.
         // The end is exclusive.
-        if (_Ptr == null || (nuint)_Ptr < (nuint)yh(self) || (nuint)((nint)yh(self) + *(int*)((nint)self + 16)) <= (nuint)_Ptr)
+        if (_Ptr == null || (nuint)_Ptr < (nuint)StringPtr(self) || (nuint)((nint)StringPtr(self) + *(int*)((nint)self + 16)) <= (nuint)_Ptr)
         {
             result = false;
         }
@@ -1551,7 +1551,7 @@ internal partial class Module1
             CharAllocatorDeallocate((std.cd*)((nint)self + 24), buffer, (uint)(*(int*)((nint)self + 20) + 1));
         }
         *(int*)((nint)self + 20) = 15;
-        yd(self, _Newsize);
+        StringSetSize(self, _Newsize);
     }
 
     internal static unsafe std.cg* StringValInit(std.cg* self, std.cd* _Al)
@@ -1577,7 +1577,7 @@ internal partial class Module1
 
     internal static unsafe std.ak* WideStringAssignAll(std.ak* self, std.ak* _Right)
     {
-        return WideStringAssignRange(self, _Right, 0, oj);
+        return WideStringAssignRange(self, _Right, 0, WideStringNpos);
     }
 
     /// <summary>
@@ -1588,7 +1588,7 @@ internal partial class Module1
     {
         if (WideStringSize(_Right) < _Roff)
         {
-            aat(self);
+            WideStringRangeError(self);
         }
         uint count = WideStringSize(_Right) - _Roff;
         if (_Count < count)
@@ -1597,20 +1597,20 @@ internal partial class Module1
         }
         if (self == _Right)
         {
-            WideStringErase(self, _Roff + count, oj);
+            WideStringErase(self, _Roff + count, WideStringNpos);
             WideStringErase(self, 0, _Roff);
         }
         else if (WideStringGrow(self, count, false))
         {
-            WideCopy(aox(self), (ushort*)((nint)yn(_Right) + (int)(_Roff * 2)), count);
-            aar(self, count);
+            WideCopy(WideStringPtr(self), (ushort*)((nint)WideStringPtr(_Right) + (int)(_Roff * 2)), count);
+            WideStringSetSize(self, count);
         }
         return self;
     }
 
     internal static unsafe std.ak* WideStringAssignCString(std.ak* self, ushort* _Ptr)
     {
-        return yl(self, _Ptr, WideLength(_Ptr));
+        return WideStringAssign(self, _Ptr, WideLength(_Ptr));
     }
 
     /// <summary>
@@ -1629,7 +1629,7 @@ internal partial class Module1
             WideCharAllocatorDeallocate((std.ce*)((nint)self + 24), buffer, (uint)(*(int*)((nint)self + 20) + 1));
         }
         *(int*)((nint)self + 20) = 7;
-        aar(self, _Newsize);
+        WideStringSetSize(self, _Newsize);
     }
 
     internal static unsafe std.ci* WideStringValInit(std.ci* self, std.ce* _Al)
@@ -1696,14 +1696,14 @@ internal partial class Module1
         uint size = PtrVectorSize(self);
         if (PtrVectorMaxSize(self) - _Count < size)
         {
-            za(self);
+            PtrVectorLengthError(self);
         }
         else
         {
             size = size + _Count;
             if (size > PtrVectorCapacity(self))
             {
-                wr(self, PtrVectorGrowTo(self, size));
+                PtrVectorReallocate(self, PtrVectorGrowTo(self, size));
             }
         }
     }
@@ -1759,7 +1759,7 @@ internal partial class Module1
 
     internal static unsafe void** PtrAllocatorAllocate(std.cf* self, uint _Count)
     {
-        return aep(_Count, 0);
+        return PtrAllocate(_Count, 0);
     }
 
     internal static unsafe void ByteVectorTidy(std.ay* self)
@@ -1844,7 +1844,7 @@ internal partial class Module1
     {
         if ((uint)(*(int*)((nint)self + 16)) < _Off)
         {
-            aam(self);
+            StringRangeError(self);
         }
         if ((uint)(*(int*)((nint)self + 16) - (int)_Off) < _Count)
         {
@@ -1852,9 +1852,9 @@ internal partial class Module1
         }
         if (0 < _Count)
         {
-            NarrowMove((sbyte*)((nint)yh(self) + (int)_Off), (sbyte*)((nint)yh(self) + (int)_Off + (int)_Count), (uint)(*(int*)((nint)self + 16)) - _Off - _Count);
+            NarrowMove((sbyte*)((nint)StringPtr(self) + (int)_Off), (sbyte*)((nint)StringPtr(self) + (int)_Off + (int)_Count), (uint)(*(int*)((nint)self + 16)) - _Off - _Count);
             uint newSize = (uint)(*(int*)((nint)self + 16)) - _Count;
-            yd(self, newSize);
+            StringSetSize(self, newSize);
         }
         return self;
     }
@@ -1887,14 +1887,14 @@ internal partial class Module1
 
     internal static unsafe std.ak* WideStringAppend(std.ak* self, std.ak* _Right)
     {
-        return WideStringAppend(self, _Right, 0, oj);
+        return WideStringAppend(self, _Right, 0, WideStringNpos);
     }
 
     internal static unsafe std.ak* WideStringErase(std.ak* self, uint _Off, uint _Count)
     {
         if ((uint)(*(int*)((nint)self + 16)) < _Off)
         {
-            aat(self);
+            WideStringRangeError(self);
         }
         if ((uint)(*(int*)((nint)self + 16) - (int)_Off) < _Count)
         {
@@ -1902,9 +1902,9 @@ internal partial class Module1
         }
         if (0 < _Count)
         {
-            WideMove((ushort*)((nint)aox(self) + (int)(_Off * 2)), (ushort*)((nint)aox(self) + (int)(_Off * 2) + (int)(_Count * 2)), (uint)(*(int*)((nint)self + 16)) - _Off - _Count);
+            WideMove((ushort*)((nint)WideStringPtr(self) + (int)(_Off * 2)), (ushort*)((nint)WideStringPtr(self) + (int)(_Off * 2) + (int)(_Count * 2)), (uint)(*(int*)((nint)self + 16)) - _Off - _Count);
             uint newSize = (uint)(*(int*)((nint)self + 16)) - _Count;
-            aar(self, newSize);
+            WideStringSetSize(self, newSize);
         }
         return self;
     }
@@ -1920,11 +1920,11 @@ internal partial class Module1
     {
         if (WideStringMaxSize(self) < _Newsize)
         {
-            aca(self);
+            WideStringLengthError(self);
         }
         if ((uint)(*(int*)((nint)self + 20)) < _Newsize)
         {
-            aby(self, _Newsize, (uint)(*(int*)((nint)self + 16)));
+            WideStringReallocate(self, _Newsize, (uint)(*(int*)((nint)self + 16)));
         }
         else if (_Trim && _Newsize < 8)
         {
@@ -1941,7 +1941,7 @@ internal partial class Module1
         }
         else if (_Newsize == 0)
         {
-            aar(self, 0);
+            WideStringSetSize(self, 0);
         }
         return 0 < _Newsize;
     }
@@ -2072,7 +2072,7 @@ internal partial class Module1
 
     internal static unsafe sbyte* CharAllocatorAllocate(std.cd* self, uint _Count)
     {
-        return aet(_Count, 0);
+        return CharAllocate(_Count, 0);
     }
 
     internal static unsafe uint CharAllocatorMaxSize(std.cd* self)
@@ -2085,7 +2085,7 @@ internal partial class Module1
     {
         if (WideStringSize(_Right) < _Roff)
         {
-            aat(self);
+            WideStringRangeError(self);
         }
         uint newSize = WideStringSize(_Right) - _Roff;
         if (newSize < _Count)
@@ -2093,9 +2093,9 @@ internal partial class Module1
             _Count = newSize;
         }
         // Raises length_error when the combined length would reach the maximum size.
-        if ((uint)((int)oj - *(int*)((nint)self + 16)) <= _Count)
+        if ((uint)((int)WideStringNpos - *(int*)((nint)self + 16)) <= _Count)
         {
-            aca(self);
+            WideStringLengthError(self);
         }
         if (0 < _Count)
         {
@@ -2103,8 +2103,8 @@ internal partial class Module1
             if (WideStringGrow(self, newSize, false))
             {
                 // The new chars are written after the current size, and the size is updated last.
-                WideCopy((ushort*)((nint)aox(self) + *(int*)((nint)self + 16) * 2), (ushort*)((nint)yn(_Right) + (int)(_Roff * 2)), _Count);
-                aar(self, newSize);
+                WideCopy((ushort*)((nint)WideStringPtr(self) + *(int*)((nint)self + 16) * 2), (ushort*)((nint)WideStringPtr(_Right) + (int)(_Roff * 2)), _Count);
+                WideStringSetSize(self, newSize);
             }
         }
         return self;
@@ -2129,7 +2129,7 @@ internal partial class Module1
     internal static unsafe bool WideStringInside(std.ak* self, ushort* _Ptr)
     {
         bool result;
-        if (_Ptr == null || (nuint)_Ptr < (nuint)aox(self) || (nuint)((nint)aox(self) + *(int*)((nint)self + 16) * 2) <= (nuint)_Ptr)
+        if (_Ptr == null || (nuint)_Ptr < (nuint)WideStringPtr(self) || (nuint)((nint)WideStringPtr(self) + *(int*)((nint)self + 16) * 2) <= (nuint)_Ptr)
         {
             result = false;
         }
@@ -2205,7 +2205,7 @@ internal partial class Module1
 
     internal static unsafe std.co._Node* NodeAllocatorAllocate(std.cs* self, uint _Count)
     {
-        return aey(_Count, 0);
+        return NodeAllocate(_Count, 0);
     }
 
     internal static unsafe std.cq* TreeNodeIteratorInit(std.cq* self, std.co._Node* _Pnode, std.cn* _Plist)
@@ -2242,7 +2242,7 @@ internal partial class Module1
 
     internal static unsafe ushort* WideCharAllocatorAllocate(std.ce* self, uint _Count)
     {
-        return aez(_Count, 0);
+        return WideCharAllocate(_Count, 0);
     }
 
     internal static unsafe uint WideCharAllocatorMaxSize(std.ce* self)
@@ -2397,7 +2397,7 @@ internal partial class Module1
 
     internal static unsafe void EncoderRelease(ipc.Encoder* self)
     {
-        wq((std.ax*)self);
+        PtrVectorRelease((std.ax*)self);
     }
 
     /// <summary>
@@ -2496,7 +2496,7 @@ internal partial class Module1
 
     internal static unsafe void PtrConstruct(std.cf* _Alval, void** _Pdest, void** _Src)
     {
-        aoy(_Alval, _Pdest, PtrForward(_Src));
+        PtrAllocatorConstruct(_Alval, _Pdest, PtrForward(_Src));
     }
 
     internal static unsafe void** PtrVectorUninitCopy(std.ax* self, void** _First, void** _Last, void** _Ptr)
@@ -2507,7 +2507,7 @@ internal partial class Module1
     internal static unsafe void PtrUninitFill(void** _First, uint _Count, void** _Pval, std.cf* _Al)
     {
         std._Scalar_ptr_iterator_tag category = PtrIteratorCategory(_First, _First);
-        afv(_First, _Count, _Pval, _Al, PtrValueTypeTag(_First), category);
+        PtrUninitFillScalar(_First, _Count, _Pval, _Al, PtrValueTypeTag(_First), category);
     }
 
     internal static unsafe void** PtrMoveValue(void** _Val)
@@ -2517,7 +2517,7 @@ internal partial class Module1
 
     internal static unsafe void PtrConstructMoved(std.cf* _Alval, void** _Pdest, void** _Src)
     {
-        afx(_Alval, _Pdest, PtrMoveArg(_Src));
+        PtrAllocatorConstruct(_Alval, _Pdest, PtrMoveArg(_Src));
     }
 
     internal static unsafe void PtrConstructValue(std.cf* _Alval, void** _Pdest, void** _Src)
@@ -2532,7 +2532,7 @@ internal partial class Module1
 
     internal static unsafe std.cb* MapInsertAt(std.ca* self, std.cb* s, std.ae _Where, std.cr* _Val)
     {
-        afd(self, s, _Where, aga((std.cn*)self, ForwardPair(_Val)));
+        TreeInsertAt(self, s, _Where, TreeBuyNode((std.cn*)self, ForwardPair(_Val)));
         return s;
     }
 
@@ -2592,7 +2592,7 @@ internal partial class Module1
 
     internal static unsafe void PtrAllocatorConstruct(std.cf* self, void** _Ptr, void** _Val)
     {
-        agd(_Ptr, _Val);
+        PtrConstructInPlace(_Ptr, _Val);
     }
 
     internal static unsafe void PairAllocatorDestroy(std.cm* self, std.cc* _Ptr)
@@ -2620,13 +2620,13 @@ internal partial class Module1
                 // Only positions with room for the whole needle are scanned: for size 5, offset 1
                 // and needle length 2, that is 3 starts.
                 remaining = remaining - (_Count - 1);
-                ushort* start = (ushort*)((nint)yn(self) + (int)(_Off * 2));
+                ushort* start = (ushort*)((nint)WideStringPtr(self) + (int)(_Off * 2));
                 ushort* match;
                 while ((match = WideFind(start, remaining, _Ptr)) != null)
                 {
                     if (WideCompare(match, _Ptr, _Count) == 0)
                     {
-                        return (uint)(int)(((nint)match - (nint)yn(self)) >> 1);
+                        return (uint)(int)(((nint)match - (nint)WideStringPtr(self)) >> 1);
                     }
                     // Skips past the rejected candidate and shortens the remaining count to match.
                     remaining = (uint)((int)remaining - ((int)(((nint)match - (nint)start) >> 1) + 1));
@@ -2709,7 +2709,7 @@ internal partial class Module1
 
     internal static unsafe std.cx* IteratorBoolPairInit(std.cx* self, std.cb* _Val1, bool* _Val2)
     {
-        afn((std.cy*)self, ForwardMapIterator(_Val1), ForwardBool(_Val2));
+        IteratorBoolPairBaseInit((std.cy*)self, ForwardMapIterator(_Val1), ForwardBool(_Val2));
         return self;
     }
 
@@ -2807,7 +2807,7 @@ internal partial class Module1
 
     internal static unsafe std.cx* IteratorBoolPairMoveInit(std.cx* self, std.cb* _Val1, bool* _Val2)
     {
-        agp((std.cy*)self, MoveMapIterator(_Val1), MoveBool(_Val2));
+        IteratorBoolPairBaseMoveInit((std.cy*)self, MoveMapIterator(_Val1), MoveBool(_Val2));
         return self;
     }
 
@@ -2854,7 +2854,7 @@ internal partial class Module1
 
     internal static unsafe void PairAllocatorConstruct(std.cm* _Alval, std.cc* _Pdest, std.cr* _Src)
     {
-        agv(_Alval, _Pdest, ForwardPair(_Src));
+        PairConstruct(_Alval, _Pdest, ForwardPair(_Src));
     }
 
     internal static unsafe std.cb* MoveMapIterator(std.cb* _Arg)
@@ -3312,14 +3312,14 @@ internal partial class Module1
         uint size = IntVectorSize(self);
         if (IntVectorMaxSize(self) - _Count < size)
         {
-            ajp(self);
+            IntVectorLengthError(self);
         }
         else
         {
             size = size + _Count;
             if (size > IntVectorCapacity(self))
             {
-                ajk(self, IntVectorGrowTo(self, size));
+                IntVectorReallocate(self, IntVectorGrowTo(self, size));
             }
         }
     }
@@ -3412,7 +3412,7 @@ internal partial class Module1
 
     internal static unsafe int* IntAllocatorAllocate(std.de* self, uint _Count)
     {
-        return akj(_Count, 0);
+        return IntAllocate(_Count, 0);
     }
 
     internal static unsafe uint IntAllocatorMaxSize(std.de* self)
@@ -3473,7 +3473,7 @@ internal partial class Module1
 
     internal static unsafe void IntConstruct(std.de* _Alval, int* _Pdest, int* _Src)
     {
-        akk(_Alval, _Pdest, ForwardIntArg(_Src));
+        IntAllocatorConstruct(_Alval, _Pdest, ForwardIntArg(_Src));
     }
 
     internal static unsafe int* IntCopy(int* _First, int* _Last, int* _Dest)
@@ -3701,6 +3701,6 @@ internal partial class Module1
 
     internal static unsafe void CharIterSwap(sbyte* _Left, sbyte* _Right)
     {
-        aeu(_Left, _Right);
+        CharSwap(_Left, _Right);
     }
 }

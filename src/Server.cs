@@ -69,7 +69,7 @@ internal partial class Module1
             WideStringAssign(&line, commandLine);
             uint ipcAt = WideStringFind(&line, (ushort*)ipcSwitch, 0);
             uint procAt = WideStringFind(&line, (ushort*)procSwitch, 0);
-            if (ipcAt != oj && procAt != oj)
+            if (ipcAt != WideStringNpos && procAt != WideStringNpos)
             {
                 // The name runs to the next space or the end of the line.
                 uint start = ipcAt + 7;

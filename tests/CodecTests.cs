@@ -19,18 +19,18 @@ public unsafe class CodecTests
         Module1.StringTidy(&narrow, false, 0);
         fixed (byte* text = System.Text.Encoding.ASCII.GetBytes("narrow"))
         {
-            Module1.wc(&narrow, (sbyte*)text, 6);
+            Module1.StringAssign(&narrow, (sbyte*)text, 6);
         }
         Module1.EncoderAddString(&encoder, &narrow, (int)ipc.ArgType.String);
         Module1.WideStringTidy(&wide, false, 0);
         fixed (char* text = "wide\u00e9")
         {
-            Module1.yl(&wide, (ushort*)text, 5);
+            Module1.WideStringAssign(&wide, (ushort*)text, 5);
         }
         Module1.EncoderAddWideString(&encoder, &wide, (int)ipc.ArgType.WideString);
         fixed (byte* bytes = new byte[] { 1, 0, 2 })
         {
-            Module1.wc(&narrow, (sbyte*)bytes, 3);
+            Module1.StringAssign(&narrow, (sbyte*)bytes, 3);
         }
         Module1.EncoderAddString(&encoder, &narrow, (int)ipc.ArgType.ByteArray);
         Module1.EncoderPushInt(&encoder, (int)ipc.ArgType.NullString);

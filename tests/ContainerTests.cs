@@ -50,7 +50,7 @@ public unsafe class ContainerTests
         }
         Assert.Equal(keys.OrderBy(k => k), walked);
         Assert.InRange(Depth(*Module1.TreeRoot(map)), 8, 2 * Math.Log(201, 2));
-        Module1.xx(map);
+        Module1.TreeRelease(map);
     }
 
     private static string Text(std.aj* s)
@@ -75,15 +75,15 @@ public unsafe class ContainerTests
         Module1.StringTidy(&narrow, false, 0);
         fixed (byte* chars = System.Text.Encoding.ASCII.GetBytes("0123456789abcdef"))
         {
-            Module1.wc(&narrow, (sbyte*)chars, 15);
+            Module1.StringAssign(&narrow, (sbyte*)chars, 15);
             Assert.True(Module1.StringCStr(&narrow) == (sbyte*)&narrow);
-            Module1.wc(&narrow, (sbyte*)chars, 16);
+            Module1.StringAssign(&narrow, (sbyte*)chars, 16);
         }
         Assert.False(Module1.StringCStr(&narrow) == (sbyte*)&narrow);
         Assert.Equal("0123456789abcdef", Text(&narrow));
         Module1.StringErase(&narrow, 3, 2);
         Assert.Equal("01256789abcdef", Text(&narrow));
-        Module1.wg(&copy, &narrow);
+        Module1.StringCopyInit(&copy, &narrow);
         Assert.Equal("01256789abcdef", Text(&copy));
         Module1.StringAssignRange(&narrow, &narrow, 2, 3);
         Assert.Equal("256", Text(&narrow));
@@ -96,8 +96,8 @@ public unsafe class ContainerTests
         Module1.WideStringTidy(&tail, false, 0);
         fixed (char* chars = "abcdefgh")
         {
-            Module1.yl(&wide, (ushort*)chars, 7);
-            Module1.yl(&tail, (ushort*)chars + 7, 1);
+            Module1.WideStringAssign(&wide, (ushort*)chars, 7);
+            Module1.WideStringAssign(&tail, (ushort*)chars + 7, 1);
             Assert.True(Module1.WideStringCStr(&wide) == (ushort*)&wide);
             Module1.WideStringAppend(&wide, &tail);
             Assert.False(Module1.WideStringCStr(&wide) == (ushort*)&wide);
