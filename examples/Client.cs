@@ -108,7 +108,7 @@ internal static class Client
             else
             {
                 Module1.EncoderPushInt(&encoder, (int)(argument is IntPtr ? ipc.ArgType.Pointer : ipc.ArgType.Int));
-                Module1.rv(&encoder, (uint)(argument is IntPtr window ? window.ToInt32() : (int)argument));
+                Module1.EncoderAppendInt(&encoder, (uint)(argument is IntPtr window ? window.ToInt32() : (int)argument));
             }
         }
         Module1.EncoderSetMessageId(&encoder, id);

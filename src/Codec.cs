@@ -6,7 +6,7 @@ internal partial class Module1
     /// Appends an int after the fixed part of the frame (the header, the type tags and their
     /// marker), which EncoderPushInt fills in place.
     /// </summary>
-    internal static unsafe void rv(ipc.Encoder* self, uint v)
+    internal static unsafe void EncoderAppendInt(ipc.Encoder* self, uint v)
     {
         PtrVectorPushBack((std.ax*)self, (void**)&v);
     }
@@ -14,7 +14,7 @@ internal partial class Module1
     /// <summary>
     /// Places a UTF-16 unit at bit offset*16, so offsets 0 and 1 fill an int from the low half up.
     /// </summary>
-    internal static unsafe uint rw(ipc.Encoder* self, ushort c, int offset)
+    internal static unsafe uint EncoderPackWideChar(ipc.Encoder* self, ushort c, int offset)
     {
         return (uint)c << (offset * 16);
     }
@@ -31,7 +31,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe void ra(ipc.MultiType* self, ipc.MultiType* other)
+    internal static unsafe void MultiTypeAssign(ipc.MultiType* self, ipc.MultiType* other)
     {
         *(int*)self = *(int*)other;
         StringAssignAll((std.aj*)((nint)self + 4), (std.aj*)((nint)other + 4));
@@ -39,7 +39,7 @@ internal partial class Module1
         MultiTypeSetId(self, MultiTypeGetId(other));
     }
 
-    internal static unsafe void rk(ipc.MultiType* self)
+    internal static unsafe void MultiTypeRelease(ipc.MultiType* self)
     {
         StringTidy((std.aj*)((nint)self + 4), true, 0);
         WideStringTidy((std.ak*)((nint)self + 32), true, 0);
@@ -69,7 +69,7 @@ internal partial class Module1
     /// array) are accepted; any other tag is an error in the frame.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool aip(ipc.am.RxHandler* self, void* data, int type)
+    internal static unsafe bool RxHandlerAddScalar(ipc.am.RxHandler* self, void* data, int type)
     {
         if (type < (int)ipc.ArgType.Int || (int)ipc.ArgType.NullByteArray < type)
         {
@@ -93,21 +93,21 @@ internal partial class Module1
         return data;
     }
 
-    internal static unsafe void air(ipc.cz* self, int type)
+    internal static unsafe void DecoderReadString(ipc.cz* self, int type)
     {
         int size = DecoderReadInt(self);
         sbyte* data = DecoderReadData(self, size);
         StringAssign((std.aj*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 4), data, (uint)size);
     }
 
-    internal static unsafe void ais(ipc.cz* self, int type)
+    internal static unsafe void DecoderReadWideString(ipc.cz* self, int type)
     {
         int size = DecoderReadInt(self);
         ushort* data = (ushort*)DecoderReadData(self, size * 2);
         WideStringAssign((std.ak*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 32), data, (uint)size);
     }
 
-    internal static unsafe void ain(std.da* self)
+    internal static unsafe void IntVectorClear(std.da* self)
     {
         *(int*)((nint)self + 4) = *(int*)self;
     }
@@ -116,7 +116,7 @@ internal partial class Module1
     /// State 1: the argument count's type tags, then the marker that closes them. Waits until all
     /// of them are there.
     /// </summary>
-    internal static unsafe ipc.cz.Result aie(ipc.cz* self)
+    internal static unsafe ipc.cz.Result DecoderReadTypes(ipc.cz* self)
     {
         int count = *(int*)((nint)self + 40);
         if (!DecoderHasInts(self, count + 1))
@@ -144,7 +144,7 @@ internal partial class Module1
     /// <summary>
     /// State 3: the trailing marker; after it the message is complete.
     /// </summary>
-    internal static unsafe ipc.cz.Result aig(ipc.cz* self)
+    internal static unsafe ipc.cz.Result DecoderReadTrailer(ipc.cz* self)
     {
         if (!DecoderHasInts(self, 1))
         {

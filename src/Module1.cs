@@ -680,7 +680,7 @@ internal partial class Module1
     internal static unsafe bool EncoderFinish(ipc.Encoder* self)
     {
         EncoderPushInt(self, 1263685453);
-        rv(self, 1196310850);
+        EncoderAppendInt(self, 1196310850);
         EncoderSetSize(self);
         return true;
     }
@@ -693,7 +693,7 @@ internal partial class Module1
     internal static unsafe bool EncoderAddString(ipc.Encoder* self, std.aj* s, int tag)
     {
         EncoderPushInt(self, tag | 1073741824);
-        rv(self, StringSize(s));
+        EncoderAppendInt(self, StringSize(s));
         if (StringSize(s) != 0)
         {
             EncoderPushString(self, s);
@@ -709,7 +709,7 @@ internal partial class Module1
     internal static unsafe bool EncoderAddWideString(ipc.Encoder* self, std.ak* s, int tag)
     {
         EncoderPushInt(self, tag | int.MinValue);
-        rv(self, WideStringSize(s));
+        EncoderAppendInt(self, WideStringSize(s));
         if (WideStringSize(s) != 0)
         {
             EncoderPushWideString(self, s);
@@ -817,7 +817,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void* TransportDelete(PipeTransportWithMessagePump* self, uint flags)
     {
-        sc(self);
+        TransportRelease(self);
         if ((flags & 1) != 0)
         {
             delete((void*)self);
@@ -847,7 +847,7 @@ internal partial class Module1
 
     internal static unsafe MsgDispatch* MsgDispatchInit(MsgDispatch* self)
     {
-        sj((BadMessageRecv*)self);
+        BadMessageRecvInit((BadMessageRecv*)self);
         return self;
     }
 
@@ -859,7 +859,7 @@ internal partial class Module1
     {
         al* result;
         al* handler;
-        handler = rz(msg_id);
+        handler = ServiceManagerFindHandler(msg_id);
         if (handler != null)
         {
             result = handler;
@@ -1334,7 +1334,7 @@ internal partial class Module1
     {
         int hr;
         *(int*)self = 0;
-        hr = zk(self, clsid, pOuter, dwClsContext);
+        hr = ComPtrCreateInstance(self, clsid, pOuter, dwClsContext);
         if (hr < 0 && hr != -2147467262)
         {
             _com_issue_error(hr);
@@ -1344,12 +1344,12 @@ internal partial class Module1
 
     internal static unsafe az* ComPtrCopy(az* self, az* cp)
     {
-        return zj(self, *(int*)cp);
+        return ComPtrAttach(self, *(int*)cp);
     }
 
     internal static unsafe void ComPtrRelease(az* self)
     {
-        zl(self);
+        ComPtrReleaseInterface(self);
     }
 
     /// <summary>
@@ -1386,42 +1386,42 @@ internal partial class Module1
 
     internal static unsafe uint ArgsDispatch(ipc.bc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zm(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe uint ArgsDispatch(ipc.bf* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zn(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe uint ArgsDispatch(ipc.bi* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zo(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe uint ArgsDispatch(ipc.bl* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zp(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe uint ArgsDispatch(ipc.bo* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zq(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe uint ArgsDispatch(ipc.br* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zr(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe uint ArgsDispatch(ipc.bu* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zs(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe uint ArgsDispatch(ipc.bx* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
-        return zt(self, msg_id, ch, args, count);
+        return UnpackArguments(self, msg_id, ch, args, count);
     }
 
     internal static unsafe std.cb* MapEnd(std.ca* self, std.cb* s)
@@ -1992,7 +1992,7 @@ internal partial class Module1
 
     internal static unsafe _GUID* GetServerInterfaceId()
     {
-        return acb();
+        return ServerInterfaceId();
     }
 
     internal static unsafe std.cb* MapBegin(std.ca* self, std.cb* s)
@@ -2237,7 +2237,7 @@ internal partial class Module1
 
     internal static unsafe void WireTypeRelease(ipc.WireType* self)
     {
-        rk((ipc.MultiType*)self);
+        MultiTypeRelease((ipc.MultiType*)self);
     }
 
     internal static unsafe ushort* WideCharAllocatorAllocate(std.ce* self, uint _Count)
@@ -2421,7 +2421,7 @@ internal partial class Module1
                 packed = packed | EncoderPackChar(self, *StringAt(s, index), offset);
                 index = index + 1;
             }
-            rv(self, packed);
+            EncoderAppendInt(self, packed);
         } while (index != StringSize(s));
     }
 
@@ -2441,10 +2441,10 @@ internal partial class Module1
                 {
                     break;
                 }
-                packed = packed | rw(self, *WideStringAt(s, index), offset);
+                packed = packed | EncoderPackWideChar(self, *WideStringAt(s, index), offset);
                 index = index + 1;
             }
-            rv(self, packed);
+            EncoderAppendInt(self, packed);
         } while (index != WideStringSize(s));
     }
 
@@ -2727,7 +2727,7 @@ internal partial class Module1
     {
         SandboxPIServer.Context* context;
         context = (SandboxPIServer.Context*)p;
-        return agj((SandboxPIServer*)*(int*)context, context);
+        return ServiceThreadRun((SandboxPIServer*)*(int*)context, context);
     }
 
     internal static unsafe std.cg._Bxty* ForwardStringBuffer(std.cg._Bxty* _Arg)
@@ -3073,7 +3073,7 @@ internal partial class Module1
             break;
 
         case 1:
-            result = aie(self);
+            result = DecoderReadTypes(self);
             break;
 
         case 2:
@@ -3081,7 +3081,7 @@ internal partial class Module1
             break;
 
         case 3:
-            result = aig(self);
+            result = DecoderReadTrailer(self);
             break;
 
         default:
@@ -3163,17 +3163,17 @@ internal partial class Module1
             if ((type & 1073741824) != 0)
             {
                 type = type & -1073741825;
-                air(self, type);
+                DecoderReadString(self, type);
             }
             else if ((type & int.MinValue) != 0)
             {
                 type = type & int.MaxValue;
-                ais(self, type);
+                DecoderReadWideString(self, type);
             }
             else
             {
                 *(int*)((nint)self + 44) = *(int*)((nint)self + 44) - 1;
-                if (!aip((ipc.am.RxHandler*)*(int*)self, DecoderReadPointer(self), type))
+                if (!RxHandlerAddScalar((ipc.am.RxHandler*)*(int*)self, DecoderReadPointer(self), type))
                 {
                     return ipc.cz.Result.Error;
                 }
@@ -3183,7 +3183,7 @@ internal partial class Module1
             // state 3.
             if (IntVectorSize((std.da*)((nint)self + 20)) == index)
             {
-                ain((std.da*)((nint)self + 20));
+                IntVectorClear((std.da*)((nint)self + 20));
                 *(int*)((nint)self + 36) = 3;
                 if (DecoderHasInts(self, 1))
                 {
@@ -3351,7 +3351,7 @@ internal partial class Module1
     [SpecialName]
     internal static unsafe ipc.WireType* WireTypeAssign(ipc.WireType* self, ipc.WireType* other)
     {
-        ra((ipc.MultiType*)self, (ipc.MultiType*)other);
+        MultiTypeAssign((ipc.MultiType*)self, (ipc.MultiType*)other);
         return self;
     }
 

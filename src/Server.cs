@@ -136,7 +136,7 @@ internal partial class Module1
     /// signals whether it started, serves the channel until it ends, then stops the service
     /// manager. Returns the channel's status.
     /// </summary>
-    internal static unsafe uint agj(SandboxPIServer* self, SandboxPIServer.Context* context)
+    internal static unsafe uint ServiceThreadRun(SandboxPIServer* self, SandboxPIServer.Context* context)
     {
         void* pipe = (void*)*(int*)((nint)context + 4);
         uint status = 1;
@@ -282,7 +282,7 @@ internal partial class Module1
         return buffer;
     }
 
-    internal static unsafe void sc(PipeTransportWithMessagePump* self)
+    internal static unsafe void TransportRelease(PipeTransportWithMessagePump* self)
     {
         PipeWinRelease((PipeWinWithMessagePump*)self);
     }
@@ -345,7 +345,7 @@ internal partial class Module1
         uint size;
         EncoderInit(&encoder, 1);
         EncoderPushInt(&encoder, (int)ipc.ArgType.Int);
-        rv(&encoder, (uint)value);
+        EncoderAppendInt(&encoder, (uint)value);
         EncoderSetMessageId(&encoder, msg_id);
         EncoderFinish(&encoder);
         void* buffer = EncoderGetBuffer(&encoder, &size);

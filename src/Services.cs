@@ -5,7 +5,7 @@ internal partial class Module1
     /// <summary>
     /// BadMessageRecv's constructor: class number 1.
     /// </summary>
-    internal static unsafe BadMessageRecv* sj(BadMessageRecv* self)
+    internal static unsafe BadMessageRecv* BadMessageRecvInit(BadMessageRecv* self)
     {
         *(int*)self = 1;
         return self;
@@ -14,7 +14,7 @@ internal partial class Module1
     /// <summary>
     /// The running service manager's handler for an id, or null.
     /// </summary>
-    internal static unsafe al* rz(int msg_id)
+    internal static unsafe al* ServiceManagerFindHandler(int msg_id)
     {
         if (g_service_manager == null)
         {
@@ -187,7 +187,7 @@ internal partial class Module1
         return accepted ? 0 : uint.MaxValue;
     }
 
-    internal static unsafe uint zm(ipc.bc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.bc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         an argument;
         void* window;
@@ -198,7 +198,7 @@ internal partial class Module1
         return ServiceCall(ch, msg_id, &PluginCanRun, window);
     }
 
-    internal static unsafe uint zn(ipc.bf* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.bf* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         ao argument;
         void* window;
@@ -209,7 +209,7 @@ internal partial class Module1
         return ServiceCall(ch, msg_id, &ShowWelcomePage, window);
     }
 
-    internal static unsafe uint zo(ipc.bi* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.bi* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         ap argument;
         void* window;
@@ -220,7 +220,7 @@ internal partial class Module1
         return ServiceCall(ch, msg_id, &ShowAboutDialog, window);
     }
 
-    internal static unsafe uint zp(ipc.bl* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.bl* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         aq argument;
         std.ak path;
@@ -231,7 +231,7 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &SaveToSharePoint, &path);
     }
 
-    internal static unsafe uint zq(ipc.bo* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.bo* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         ar argument;
         std.ak url;
@@ -242,7 +242,7 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &UrlIsAValidSharePointLocation, &url);
     }
 
-    internal static unsafe uint zr(ipc.br* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.br* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         at argument;
         std.ak url;
@@ -253,7 +253,7 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &ThereIsALocalLocation, &url);
     }
 
-    internal static unsafe uint zs(ipc.bu* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.bu* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         au argument;
         std.ak path;
@@ -264,7 +264,7 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &OpenFromExplorerApp, &path);
     }
 
-    internal static unsafe uint zt(ipc.bx* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.bx* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
     {
         av argument;
         std.ak url;
@@ -321,10 +321,10 @@ internal partial class Module1
     /// <summary>
     /// Creates the object and makes sure its server runs.
     /// </summary>
-    internal static unsafe int zk(az* self, _GUID* clsid, IUnknown* pOuter, uint dwClsContext)
+    internal static unsafe int ComPtrCreateInstance(az* self, _GUID* clsid, IUnknown* pOuter, uint dwClsContext)
     {
         void* server = null;
-        int hr = CoCreateInstance(clsid, pOuter, dwClsContext, acb(), &server);
+        int hr = CoCreateInstance(clsid, pOuter, dwClsContext, ServerInterfaceId(), &server);
         if (hr >= 0)
         {
             *(int*)self = (int)server;
@@ -333,18 +333,18 @@ internal partial class Module1
         return hr;
     }
 
-    internal static unsafe az* zj(az* self, int p)
+    internal static unsafe az* ComPtrAttach(az* self, int p)
     {
         if (p != 0)
         {
             ((delegate* unmanaged[Stdcall]<void*, uint>)(*(void***)p)[1])((void*)p);
         }
-        zl(self);
+        ComPtrReleaseInterface(self);
         *(int*)self = p;
         return self;
     }
 
-    internal static unsafe void zl(az* self)
+    internal static unsafe void ComPtrReleaseInterface(az* self)
     {
         void* server = (void*)*(int*)self;
         if (server != null)
@@ -371,7 +371,7 @@ internal partial class Module1
         return s_serverGuids;
     }
 
-    internal static unsafe _GUID* acb()
+    internal static unsafe _GUID* ServerInterfaceId()
     {
         return ServerClassId() + 1;
     }
@@ -386,7 +386,7 @@ internal partial class Module1
         int hr = ((delegate* unmanaged[Stdcall]<void*, void*, int*, int>)(*(void***)self)[slot])(self, argument, &result);
         if (hr < 0)
         {
-            _com_issue_errorex(hr, (IUnknown*)self, acb());
+            _com_issue_errorex(hr, (IUnknown*)self, ServerInterfaceId());
         }
         return result;
     }

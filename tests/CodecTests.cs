@@ -15,7 +15,7 @@ public unsafe class CodecTests
         uint size;
         Module1.EncoderInit(&encoder, 5);
         Module1.EncoderPushInt(&encoder, (int)ipc.ArgType.Int);
-        Module1.rv(&encoder, 42);
+        Module1.EncoderAppendInt(&encoder, 42);
         Module1.StringTidy(&narrow, false, 0);
         fixed (byte* text = System.Text.Encoding.ASCII.GetBytes("narrow"))
         {
@@ -34,7 +34,7 @@ public unsafe class CodecTests
         }
         Module1.EncoderAddString(&encoder, &narrow, (int)ipc.ArgType.ByteArray);
         Module1.EncoderPushInt(&encoder, (int)ipc.ArgType.NullString);
-        Module1.rv(&encoder, uint.MaxValue);
+        Module1.EncoderAppendInt(&encoder, uint.MaxValue);
         Module1.EncoderSetMessageId(&encoder, 7);
         Module1.EncoderFinish(&encoder);
         byte* buffer = (byte*)Module1.EncoderGetBuffer(&encoder, &size);
