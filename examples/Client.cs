@@ -135,15 +135,15 @@ internal static class Client
     /// </summary>
     internal static unsafe bool Receive(void* pipe, out int id, out int value)
     {
-        ipc.am.RxHandler* handler = Module1.RxHandlerInit((ipc.am.RxHandler*)Module1.@new(712));
-        ipc.cz* decoder = Module1.DecoderInit((ipc.cz*)Module1.@new(56), handler);
+        ipc.Channel.RxHandler* handler = Module1.RxHandlerInit((ipc.Channel.RxHandler*)Module1.@new(712));
+        ipc.Decoder* decoder = Module1.DecoderInit((ipc.Decoder*)Module1.@new(56), handler);
         byte* buffer = stackalloc byte[4096];
         uint read = 0;
         bool complete = false;
         while (!complete && Module1.ReadFile(pipe, buffer, 4096, &read, null) != 0)
         {
             Module1.DecoderAppend(decoder, (sbyte*)buffer, read);
-            complete = Module1.DecoderProcess(decoder) == ipc.cz.Result.Complete;
+            complete = Module1.DecoderProcess(decoder) == ipc.Decoder.Result.Complete;
         }
         id = Module1.RxHandlerMessageId(handler);
         value = complete ? *(int*)Module1.RxHandlerArgument(handler, 0) : 0;

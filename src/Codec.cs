@@ -45,9 +45,9 @@ internal partial class Module1
         WideStringTidy((std.ak*)((nint)self + 32), true, 0);
     }
 
-    internal static unsafe ipc.am.RxHandler* RxHandlerInit(ipc.am.RxHandler* self)
+    internal static unsafe ipc.Channel.RxHandler* RxHandlerInit(ipc.Channel.RxHandler* self)
     {
-        ArgListInit((ipc.db*)self);
+        ArgListInit((ipc.ArgList*)self);
         *(int*)((nint)self + 708) = -1;
         return self;
     }
@@ -55,9 +55,9 @@ internal partial class Module1
     /// <summary>
     /// Constructs the next argument slot with the given type id and counts it.
     /// </summary>
-    internal static unsafe ipc.WireType* RxHandlerNextArgument(ipc.am.RxHandler* self, int type)
+    internal static unsafe ipc.WireType* RxHandlerNextArgument(ipc.Channel.RxHandler* self, int type)
     {
-        ipc.WireType* slot = ArgListSlot((ipc.db*)self, ArgListCount((ipc.db*)self));
+        ipc.WireType* slot = ArgListSlot((ipc.ArgList*)self, ArgListCount((ipc.ArgList*)self));
         MultiTypeInit((ipc.MultiType*)slot);
         MultiTypeSetId((ipc.MultiType*)slot, type);
         *(int*)self = *(int*)self + 1;
@@ -69,7 +69,7 @@ internal partial class Module1
     /// array) are accepted; any other tag is an error in the frame.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool RxHandlerAddScalar(ipc.am.RxHandler* self, void* data, int type)
+    internal static unsafe bool RxHandlerAddScalar(ipc.Channel.RxHandler* self, void* data, int type)
     {
         if (type < (int)ipc.ArgType.Int || (int)ipc.ArgType.NullByteArray < type)
         {
@@ -83,7 +83,7 @@ internal partial class Module1
     /// Reads a string argument's length (bytes for a narrow string, UTF-16 units for a wide one)
     /// and steps over its data, which is padded to whole ints. Returns the data.
     /// </summary>
-    internal static unsafe sbyte* DecoderReadData(ipc.cz* self, int bytes)
+    internal static unsafe sbyte* DecoderReadData(ipc.Decoder* self, int bytes)
     {
         int ints = DecoderIntsForBytes(self, bytes);
         sbyte* data = ByteVectorAt((std.ay*)((nint)self + 4), (uint)(*(int*)((nint)self + 48)));
@@ -93,18 +93,18 @@ internal partial class Module1
         return data;
     }
 
-    internal static unsafe void DecoderReadString(ipc.cz* self, int type)
+    internal static unsafe void DecoderReadString(ipc.Decoder* self, int type)
     {
         int size = DecoderReadInt(self);
         sbyte* data = DecoderReadData(self, size);
-        StringAssign((std.aj*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 4), data, (uint)size);
+        StringAssign((std.aj*)((nint)RxHandlerNextArgument((ipc.Channel.RxHandler*)*(int*)self, type) + 4), data, (uint)size);
     }
 
-    internal static unsafe void DecoderReadWideString(ipc.cz* self, int type)
+    internal static unsafe void DecoderReadWideString(ipc.Decoder* self, int type)
     {
         int size = DecoderReadInt(self);
         ushort* data = (ushort*)DecoderReadData(self, size * 2);
-        WideStringAssign((std.ak*)((nint)RxHandlerNextArgument((ipc.am.RxHandler*)*(int*)self, type) + 32), data, (uint)size);
+        WideStringAssign((std.ak*)((nint)RxHandlerNextArgument((ipc.Channel.RxHandler*)*(int*)self, type) + 32), data, (uint)size);
     }
 
     internal static unsafe void IntVectorClear(std.da* self)
@@ -116,12 +116,12 @@ internal partial class Module1
     /// State 1: the argument count's type tags, then the marker that closes them. Waits until all
     /// of them are there.
     /// </summary>
-    internal static unsafe ipc.cz.Result DecoderReadTypes(ipc.cz* self)
+    internal static unsafe ipc.Decoder.Result DecoderReadTypes(ipc.Decoder* self)
     {
         int count = *(int*)((nint)self + 40);
         if (!DecoderHasInts(self, count + 1))
         {
-            return ipc.cz.Result.NeedData;
+            return ipc.Decoder.Result.NeedData;
         }
         for (int index = 0; index != count; index++)
         {
@@ -130,35 +130,35 @@ internal partial class Module1
         }
         if (DecoderReadInt(self) != 1263685453)
         {
-            return ipc.cz.Result.Error;
+            return ipc.Decoder.Result.Error;
         }
         *(int*)((nint)self + 44) = *(int*)((nint)self + 44) - (count + 1);
         *(int*)((nint)self + 36) = 2;
         if (DecoderHasInts(self, 1))
         {
-            return ipc.cz.Result.Continue;
+            return ipc.Decoder.Result.Continue;
         }
-        return ipc.cz.Result.NeedData;
+        return ipc.Decoder.Result.NeedData;
     }
 
     /// <summary>
     /// State 3: the trailing marker; after it the message is complete.
     /// </summary>
-    internal static unsafe ipc.cz.Result DecoderReadTrailer(ipc.cz* self)
+    internal static unsafe ipc.Decoder.Result DecoderReadTrailer(ipc.Decoder* self)
     {
         if (!DecoderHasInts(self, 1))
         {
-            return ipc.cz.Result.NeedData;
+            return ipc.Decoder.Result.NeedData;
         }
         if (DecoderReadInt(self) != 1196310850)
         {
-            return ipc.cz.Result.Error;
+            return ipc.Decoder.Result.Error;
         }
         *(int*)((nint)self + 44) = *(int*)((nint)self + 44) - 1;
-        return ipc.cz.Result.Complete;
+        return ipc.Decoder.Result.Complete;
     }
 
-    internal static unsafe ipc.cz* DecoderInit(ipc.cz* self, ipc.am.RxHandler* handler)
+    internal static unsafe ipc.Decoder* DecoderInit(ipc.Decoder* self, ipc.Channel.RxHandler* handler)
     {
         *(int*)self = (int)handler;
         ByteVectorValInit((std.cl*)((nint)self + 4), null);
@@ -167,7 +167,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe void DecoderRelease(ipc.cz* self)
+    internal static unsafe void DecoderRelease(ipc.Decoder* self)
     {
         ByteVectorTidy((std.ay*)((nint)self + 4));
         IntVectorTidy((std.da*)((nint)self + 20));
@@ -176,7 +176,7 @@ internal partial class Module1
     /// <summary>
     /// Appends received bytes to the buffer, moving it to larger storage when it is full.
     /// </summary>
-    internal static unsafe void DecoderAppend(ipc.cz* self, sbyte* data, uint size)
+    internal static unsafe void DecoderAppend(ipc.Decoder* self, sbyte* data, uint size)
     {
         std.ay* buffer = (std.ay*)((nint)self + 4);
         uint used = ByteVectorSize(buffer);
@@ -197,7 +197,7 @@ internal partial class Module1
     /// Drops the bytes of the message just read, keeping any that follow it, and makes the
     /// decoder ready for the next message.
     /// </summary>
-    internal static unsafe void DecoderConsume(ipc.cz* self)
+    internal static unsafe void DecoderConsume(ipc.Decoder* self)
     {
         std.ay* buffer = (std.ay*)((nint)self + 4);
         int read = *(int*)((nint)self + 48);

@@ -840,7 +840,7 @@ internal partial class Module1
     /// <summary>
     /// uint.MaxValue is the "not handled" reply for any message id without a registered service.
     /// </summary>
-    internal static unsafe uint BadMessageOnMessage(BadMessageRecv* self, int messageId, ipc.am* channel, ipc.WireType** args, int count)
+    internal static unsafe uint BadMessageOnMessage(BadMessageRecv* self, int messageId, ipc.Channel* channel, ipc.WireType** args, int count)
     {
         return uint.MaxValue;
     }
@@ -855,10 +855,10 @@ internal partial class Module1
     /// Unknown ids fall back to the dispatcher itself, which acts as the bad-message receiver, so
     /// the caller never gets a null handler.
     /// </summary>
-    internal static unsafe al* MsgDispatchFindHandler(MsgDispatch* self, int msg_id)
+    internal static unsafe MessageHandler* MsgDispatchFindHandler(MsgDispatch* self, int msg_id)
     {
-        al* result;
-        al* handler;
+        MessageHandler* result;
+        MessageHandler* handler;
         handler = ServiceManagerFindHandler(msg_id);
         if (handler != null)
         {
@@ -866,7 +866,7 @@ internal partial class Module1
         }
         else
         {
-            result = (al*)self;
+            result = (MessageHandler*)self;
         }
         return result;
     }
@@ -927,49 +927,49 @@ internal partial class Module1
         SetEvent(pisdk_init_event);
     }
 
-    internal static unsafe an* ArgumentInit(an* self, ipc.WireType* wt)
+    internal static unsafe PluginCanRunArgument* ArgumentInit(PluginCanRunArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
     }
 
-    internal static unsafe ao* ArgumentInit(ao* self, ipc.WireType* wt)
+    internal static unsafe ShowWelcomePageArgument* ArgumentInit(ShowWelcomePageArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
     }
 
-    internal static unsafe ap* ArgumentInit(ap* self, ipc.WireType* wt)
+    internal static unsafe ShowAboutDialogArgument* ArgumentInit(ShowAboutDialogArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
     }
 
-    internal static unsafe aq* ArgumentInit(aq* self, ipc.WireType* wt)
+    internal static unsafe SaveToSharePointArgument* ArgumentInit(SaveToSharePointArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
     }
 
-    internal static unsafe ar* ArgumentInit(ar* self, ipc.WireType* wt)
+    internal static unsafe UrlIsAValidSharePointLocationArgument* ArgumentInit(UrlIsAValidSharePointLocationArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
     }
 
-    internal static unsafe at* ArgumentInit(at* self, ipc.WireType* wt)
+    internal static unsafe ThereIsALocalLocationArgument* ArgumentInit(ThereIsALocalLocationArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
     }
 
-    internal static unsafe au* ArgumentInit(au* self, ipc.WireType* wt)
+    internal static unsafe OpenFromExplorerAppArgument* ArgumentInit(OpenFromExplorerAppArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
     }
 
-    internal static unsafe av* ArgumentInit(av* self, ipc.WireType* wt)
+    internal static unsafe LaunchUrlArgument* ArgumentInit(LaunchUrlArgument* self, ipc.WireType* wt)
     {
         *(int*)self = (int)wt;
         return self;
@@ -1149,44 +1149,44 @@ internal partial class Module1
     /// Each service hands off to its own argument unpacker, which sits at byte 5 of the service
     /// object.
     /// </summary>
-    internal static unsafe uint ServiceOnMessage(PluginCanRunSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(PluginCanRunSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.bc*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.PluginCanRunArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ServiceOnMessage(ShowWelcomePageSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(ShowWelcomePageSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.bf*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.ShowWelcomePageArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ServiceOnMessage(ShowAboutDialogSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(ShowAboutDialogSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.bi*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.ShowAboutDialogArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ServiceOnMessage(SaveToSharePointSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(SaveToSharePointSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.bl*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.SaveToSharePointArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ServiceOnMessage(UrlIsAValidSharePointLocationSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(UrlIsAValidSharePointLocationSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.bo*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.UrlIsAValidSharePointLocationArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ServiceOnMessage(ThereIsALocalLocationSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(ThereIsALocalLocationSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.br*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.ThereIsALocalLocationArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ServiceOnMessage(OpenFromExplorerAppSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(OpenFromExplorerAppSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.bu*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.OpenFromExplorerAppArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ServiceOnMessage(LaunchUrlSvc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ServiceOnMessage(LaunchUrlSvc* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        return ArgsDispatch((ipc.bx*)((nint)self + 5), msg_id, ch, args, count);
+        return ArgsDispatch((ipc.LaunchUrlArgs*)((nint)self + 5), msg_id, ch, args, count);
     }
 
     internal static unsafe void MapDestroy(std.aw* self)
@@ -1313,14 +1313,14 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe ipc.am* ChannelInit(ipc.am* self, PipeTransportWithMessagePump* transport)
+    internal static unsafe ipc.Channel* ChannelInit(ipc.Channel* self, PipeTransportWithMessagePump* transport)
     {
         *(int*)self = (int)transport;
         *(int*)((nint)self + 4) = -1;
         return self;
     }
 
-    internal static unsafe az* ComPtrInit(az* self)
+    internal static unsafe IVelviZoComServerPtr* ComPtrInit(IVelviZoComServerPtr* self)
     {
         *(int*)self = 0;
         return self;
@@ -1330,7 +1330,7 @@ internal partial class Module1
     /// E_NOINTERFACE is tolerated and leaves the pointer null. Any other failure raises a COM
     /// error.
     /// </summary>
-    internal static unsafe az* ComPtrInit(az* self, _GUID* clsid, IUnknown* pOuter, uint dwClsContext)
+    internal static unsafe IVelviZoComServerPtr* ComPtrInit(IVelviZoComServerPtr* self, _GUID* clsid, IUnknown* pOuter, uint dwClsContext)
     {
         int hr;
         *(int*)self = 0;
@@ -1342,12 +1342,12 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe az* ComPtrCopy(az* self, az* cp)
+    internal static unsafe IVelviZoComServerPtr* ComPtrCopy(IVelviZoComServerPtr* self, IVelviZoComServerPtr* cp)
     {
         return ComPtrAttach(self, *(int*)cp);
     }
 
-    internal static unsafe void ComPtrRelease(az* self)
+    internal static unsafe void ComPtrRelease(IVelviZoComServerPtr* self)
     {
         ComPtrReleaseInterface(self);
     }
@@ -1355,7 +1355,7 @@ internal partial class Module1
     /// <summary>
     /// Dereferencing a null interface raises E_POINTER instead of returning null.
     /// </summary>
-    internal static unsafe global::VelviZoCom.IVelviZoComServer* ComPtrGet(az* self)
+    internal static unsafe global::VelviZoCom.IVelviZoComServer* ComPtrGet(IVelviZoComServerPtr* self)
     {
         if (*(int*)self == 0)
         {
@@ -1369,7 +1369,7 @@ internal partial class Module1
     /// E_POINTER.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ComPtrIsNull(az* self, int @null)
+    internal static unsafe bool ComPtrIsNull(IVelviZoComServerPtr* self, int @null)
     {
         if (@null != 0)
         {
@@ -1379,47 +1379,47 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ComPtrIsNotNull(az* self, int @null)
+    internal static unsafe bool ComPtrIsNotNull(IVelviZoComServerPtr* self, int @null)
     {
         return !ComPtrIsNull(self, @null);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.bc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.PluginCanRunArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.bf* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.ShowWelcomePageArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.bi* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.ShowAboutDialogArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.bl* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.SaveToSharePointArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.bo* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.UrlIsAValidSharePointLocationArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.br* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.ThereIsALocalLocationArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.bu* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.OpenFromExplorerAppArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
 
-    internal static unsafe uint ArgsDispatch(ipc.bx* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint ArgsDispatch(ipc.LaunchUrlArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         return UnpackArguments(self, msg_id, ch, args, count);
     }
@@ -1834,7 +1834,7 @@ internal partial class Module1
         return (std.co._Node*)*(int*)self;
     }
 
-    internal static unsafe std.cr* PairInit(std.cr* self, int* _Val1, al** _Val2)
+    internal static unsafe std.cr* PairInit(std.cr* self, int* _Val1, MessageHandler** _Val2)
     {
         PairStorageInit((std.ct*)self, ForwardInt(_Val1), ForwardHandler(_Val2));
         return self;
@@ -2063,7 +2063,7 @@ internal partial class Module1
         return !PtrIteratorEqual(self, _Right);
     }
 
-    internal static unsafe std.ct* PairStorageInit(std.ct* self, int* _Val1, al** _Val2)
+    internal static unsafe std.ct* PairStorageInit(std.ct* self, int* _Val1, MessageHandler** _Val2)
     {
         *(int*)self = *ForwardInt(_Val1);
         *(int*)((nint)self + 4) = *(int*)ForwardHandler(_Val2);
@@ -2452,12 +2452,12 @@ internal partial class Module1
     /// The destination is a fixed 4096-byte buffer, and strcpy_s/strcat_s stop at that bound
     /// instead of overrunning.
     /// </summary>
-    internal static unsafe int CopyPathString(a.cw* _Dest, sbyte* _Source)
+    internal static unsafe int CopyPathString(PathBuffer* _Dest, sbyte* _Source)
     {
         return strcpy_s((sbyte*)_Dest, 4096, _Source);
     }
 
-    internal static unsafe int AppendPathString(a.cw* _Dest, sbyte* _Source)
+    internal static unsafe int AppendPathString(PathBuffer* _Dest, sbyte* _Source)
     {
         return strcat_s((sbyte*)_Dest, 4096, _Source);
     }
@@ -2559,7 +2559,7 @@ internal partial class Module1
         return (int*)_Val;
     }
 
-    internal static unsafe al** ForwardHandler(al** _Arg)
+    internal static unsafe MessageHandler** ForwardHandler(MessageHandler** _Arg)
     {
         return _Arg;
     }
@@ -2876,61 +2876,61 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe void RxHandlerRelease(ipc.am.RxHandler* self)
+    internal static unsafe void RxHandlerRelease(ipc.Channel.RxHandler* self)
     {
-        ArgListRelease((ipc.db*)self);
+        ArgListRelease((ipc.ArgList*)self);
     }
 
     /// <summary>
     /// The id of the message being received is stored at 708, after the argument slots. Reset sets
     /// it to -1.
     /// </summary>
-    internal static unsafe int RxHandlerMessageId(ipc.am.RxHandler* self)
+    internal static unsafe int RxHandlerMessageId(ipc.Channel.RxHandler* self)
     {
         return *(int*)((nint)self + 708);
     }
 
-    internal static unsafe ipc.WireType* RxHandlerArgument(ipc.am.RxHandler* self, uint ix)
+    internal static unsafe ipc.WireType* RxHandlerArgument(ipc.Channel.RxHandler* self, uint ix)
     {
-        return ArgListAt((ipc.db*)self, ix);
+        return ArgListAt((ipc.ArgList*)self, ix);
     }
 
-    internal static unsafe uint RxHandlerArgumentCount(ipc.am.RxHandler* self)
+    internal static unsafe uint RxHandlerArgumentCount(ipc.Channel.RxHandler* self)
     {
-        return ArgListCount((ipc.db*)self);
+        return ArgListCount((ipc.ArgList*)self);
     }
 
-    internal static unsafe void RxHandlerReset(ipc.am.RxHandler* self)
+    internal static unsafe void RxHandlerReset(ipc.Channel.RxHandler* self)
     {
-        ArgListClear((ipc.db*)self);
+        ArgListClear((ipc.ArgList*)self);
         *(int*)((nint)self + 708) = -1;
     }
 
-    internal static unsafe void ArgListRelease(ipc.db* self)
+    internal static unsafe void ArgListRelease(ipc.ArgList* self)
     {
         ArgListClear(self);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool DecoderHasError(ipc.cz* self)
+    internal static unsafe bool DecoderHasError(ipc.Decoder* self)
     {
         // State 4 is the decoder's error state.
         return *(int*)((nint)self + 36) == 4;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool DecoderNeedsData(ipc.cz* self)
+    internal static unsafe bool DecoderNeedsData(ipc.Decoder* self)
     {
         // Reports that more data is needed when the buffer is empty or the last DecoderProcess
         // result was NeedData.
-        return ByteVectorSize((std.ay*)((nint)self + 4)) == 0 || *(int*)((nint)self + 52) == (int)ipc.cz.Result.NeedData;
+        return ByteVectorSize((std.ay*)((nint)self + 4)) == 0 || *(int*)((nint)self + 52) == (int)ipc.Decoder.Result.NeedData;
     }
 
     /// <summary>
     /// State goes to 0 (header). The argument count and remaining ints go to -1, and the read
     /// offset and last result to 0. Call this before reusing the decoder for a new frame.
     /// </summary>
-    internal static unsafe void DecoderReset(ipc.cz* self)
+    internal static unsafe void DecoderReset(ipc.Decoder* self)
     {
         *(int*)((nint)self + 36) = 0;
         *(int*)((nint)self + 40) = -1;
@@ -2967,18 +2967,18 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe ipc.db* ArgListInit(ipc.db* self)
+    internal static unsafe ipc.ArgList* ArgListInit(ipc.ArgList* self)
     {
         *(int*)self = 0;
         return self;
     }
 
-    internal static unsafe ipc.WireType* ArgListAt(ipc.db* self, uint ix)
+    internal static unsafe ipc.WireType* ArgListAt(ipc.ArgList* self, uint ix)
     {
         return ArgListSlot(self, ix);
     }
 
-    internal static unsafe uint ArgListCount(ipc.db* self)
+    internal static unsafe uint ArgListCount(ipc.ArgList* self)
     {
         return (uint)(*(int*)self);
     }
@@ -2987,7 +2987,7 @@ internal partial class Module1
     /// Destroys each used slot in place without freeing it, since slots are embedded in the list,
     /// then zeroes the count.
     /// </summary>
-    internal static unsafe void ArgListClear(ipc.db* self)
+    internal static unsafe void ArgListClear(ipc.ArgList* self)
     {
         for (uint index = 0; (int)index != *(int*)self; index++)
         {
@@ -3000,14 +3000,14 @@ internal partial class Module1
     /// Runs steps until one returns something other than Continue. The final result is also kept at
     /// offset 52 for DecoderNeedsData.
     /// </summary>
-    internal static unsafe ipc.cz.Result DecoderProcess(ipc.cz* self)
+    internal static unsafe ipc.Decoder.Result DecoderProcess(ipc.Decoder* self)
     {
         do
         {
             *(int*)((nint)self + 52) = (int)DecoderStep(self);
-        } while (*(int*)((nint)self + 52) == (int)ipc.cz.Result.Continue);
+        } while (*(int*)((nint)self + 52) == (int)ipc.Decoder.Result.Continue);
 
-        return (ipc.cz.Result)(*(int*)((nint)self + 52));
+        return (ipc.Decoder.Result)(*(int*)((nint)self + 52));
     }
 
     internal static unsafe void* WireTypeDelete(ipc.WireType* self, uint flags)
@@ -3054,7 +3054,7 @@ internal partial class Module1
     /// Slots are 64 bytes each and start at offset 4, after the count. For example, slot 2 is at
     /// byte 132.
     /// </summary>
-    internal static unsafe ipc.WireType* ArgListSlot(ipc.db* self, uint ix)
+    internal static unsafe ipc.WireType* ArgListSlot(ipc.ArgList* self, uint ix)
     {
         return (ipc.WireType*)((nint)self + 4 + (int)(ix * 64));
     }
@@ -3063,9 +3063,9 @@ internal partial class Module1
     /// State machine: 0 reads the header, 1 and 3 are the middle and trailing phases, 2 reads
     /// arguments. Any other state is an error.
     /// </summary>
-    internal static unsafe ipc.cz.Result DecoderStep(ipc.cz* self)
+    internal static unsafe ipc.Decoder.Result DecoderStep(ipc.Decoder* self)
     {
-        ipc.cz.Result result;
+        ipc.Decoder.Result result;
         switch (*(int*)((nint)self + 36))
         {
         case 0:
@@ -3085,7 +3085,7 @@ internal partial class Module1
             break;
 
         default:
-            result = ipc.cz.Result.Error;
+            result = ipc.Decoder.Result.Error;
             break;
         }
         return result;
@@ -3101,58 +3101,58 @@ internal partial class Module1
     /// Consumes nothing until all four header ints are present, so a partial header can be retried
     /// as more bytes arrive.
     /// </summary>
-    internal static unsafe ipc.cz.Result DecoderReadHeader(ipc.cz* self)
+    internal static unsafe ipc.Decoder.Result DecoderReadHeader(ipc.Decoder* self)
     {
         if (!DecoderHasInts(self, 4))
         {
-            return ipc.cz.Result.NeedData;
+            return ipc.Decoder.Result.NeedData;
         }
         int magic = DecoderReadInt(self);
         if (1297044043 != magic)
         {
-            return ipc.cz.Result.Error;
+            return ipc.Decoder.Result.Error;
         }
         int messageId = DecoderReadInt(self);
         if (messageId < 0)
         {
-            return ipc.cz.Result.Error;
+            return ipc.Decoder.Result.Error;
         }
         *(int*)((nint)self + 40) = DecoderReadInt(self);
         // Frames must declare 1 to 100 arguments. The handler below narrows this further to 10 or
         // fewer.
         if (*(int*)((nint)self + 40) < 1 || *(int*)((nint)self + 40) > 100)
         {
-            return ipc.cz.Result.Error;
+            return ipc.Decoder.Result.Error;
         }
         *(int*)((nint)self + 44) = DecoderReadInt(self);
         // The size is counted in ints and must be 5 to 8388608. The 4 header ints are subtracted
         // after a successful start, leaving the ints still to read.
         if ((uint)(*(int*)((nint)self + 44)) < 5 || (uint)(*(int*)((nint)self + 44)) > 8388608)
         {
-            return ipc.cz.Result.Error;
+            return ipc.Decoder.Result.Error;
         }
-        if (!RxHandlerOnMessageStart((ipc.am.RxHandler*)*(int*)self, messageId, *(int*)((nint)self + 40)))
+        if (!RxHandlerOnMessageStart((ipc.Channel.RxHandler*)*(int*)self, messageId, *(int*)((nint)self + 40)))
         {
-            return ipc.cz.Result.Error;
+            return ipc.Decoder.Result.Error;
         }
         *(int*)((nint)self + 44) = *(int*)((nint)self + 44) - 4;
         *(int*)((nint)self + 36) = 1;
         if (DecoderHasInts(self, 1))
         {
-            return ipc.cz.Result.Continue;
+            return ipc.Decoder.Result.Continue;
         }
-        return ipc.cz.Result.NeedData;
+        return ipc.Decoder.Result.NeedData;
     }
 
     /// <summary>
     /// Waits for the whole remaining frame before decoding any argument, so a single pass never
     /// stops halfway through the data.
     /// </summary>
-    internal static unsafe ipc.cz.Result DecoderReadArguments(ipc.cz* self)
+    internal static unsafe ipc.Decoder.Result DecoderReadArguments(ipc.Decoder* self)
     {
         if (!DecoderHasInts(self, *(int*)((nint)self + 44)))
         {
-            return ipc.cz.Result.NeedData;
+            return ipc.Decoder.Result.NeedData;
         }
         uint index = 0;
         do
@@ -3173,9 +3173,9 @@ internal partial class Module1
             else
             {
                 *(int*)((nint)self + 44) = *(int*)((nint)self + 44) - 1;
-                if (!RxHandlerAddScalar((ipc.am.RxHandler*)*(int*)self, DecoderReadPointer(self), type))
+                if (!RxHandlerAddScalar((ipc.Channel.RxHandler*)*(int*)self, DecoderReadPointer(self), type))
                 {
-                    return ipc.cz.Result.Error;
+                    return ipc.Decoder.Result.Error;
                 }
             }
             index = index + 1;
@@ -3187,12 +3187,12 @@ internal partial class Module1
                 *(int*)((nint)self + 36) = 3;
                 if (DecoderHasInts(self, 1))
                 {
-                    return ipc.cz.Result.Continue;
+                    return ipc.Decoder.Result.Continue;
                 }
-                return ipc.cz.Result.NeedData;
+                return ipc.Decoder.Result.NeedData;
             }
         } while (DecoderHasInts(self, 1));
-        return ipc.cz.Result.NeedData;
+        return ipc.Decoder.Result.NeedData;
     }
 
     internal static unsafe std.ah* ByteIteratorInit(std.ah* self, sbyte* _Parg, std._Container_base0* _Pvector)
@@ -3246,7 +3246,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool RxHandlerOnMessageStart(ipc.am.RxHandler* self, int id, int n_args)
+    internal static unsafe bool RxHandlerOnMessageStart(ipc.Channel.RxHandler* self, int id, int n_args)
     {
         *(int*)((nint)self + 708) = id;
         // The id is recorded even when the count is rejected. More than 10 arguments fails, which
@@ -3258,7 +3258,7 @@ internal partial class Module1
     /// Reads the int at the current byte offset (offset 48) and advances by 4. DecoderHasInts must
     /// have confirmed room first.
     /// </summary>
-    internal static unsafe int DecoderReadInt(ipc.cz* self)
+    internal static unsafe int DecoderReadInt(ipc.Decoder* self)
     {
         int value = *(int*)ByteVectorAt((std.ay*)((nint)self + 4), (uint)(*(int*)((nint)self + 48)));
         *(int*)((nint)self + 48) = *(int*)((nint)self + 48) + 4;
@@ -3269,7 +3269,7 @@ internal partial class Module1
     /// Returns a pointer into the receive buffer, not a copy. It stays valid only while the buffer
     /// is not reallocated.
     /// </summary>
-    internal static unsafe void* DecoderReadPointer(ipc.cz* self)
+    internal static unsafe void* DecoderReadPointer(ipc.Decoder* self)
     {
         void* value = (void*)ByteVectorAt((std.ay*)((nint)self + 4), (uint)(*(int*)((nint)self + 48)));
         *(int*)((nint)self + 48) = *(int*)((nint)self + 48) + 4;
@@ -3277,7 +3277,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool DecoderHasInts(ipc.cz* self, int ints)
+    internal static unsafe bool DecoderHasInts(ipc.Decoder* self, int ints)
     {
         // Compares bytes left after the read offset with ints*4. For example, 20 bytes with offset
         // 8 holds 3 ints.
@@ -3331,7 +3331,7 @@ internal partial class Module1
     /// <summary>
     /// Rounds a byte count up to whole ints: 5 bytes need 2 ints, and 0 bytes need 0.
     /// </summary>
-    internal static unsafe int DecoderIntsForBytes(ipc.cz* self, int sz)
+    internal static unsafe int DecoderIntsForBytes(ipc.Decoder* self, int sz)
     {
         return (int)((uint)(sz + 3) / 4);
     }
@@ -3445,7 +3445,7 @@ internal partial class Module1
 
     internal static unsafe std.cc* PairValueInit(std.cc* self, std.cr* _Right)
     {
-        PairValueSet((std.dg*)self, ForwardIntArg((int*)_Right), ForwardHandlerArg((al**)((nint)_Right + 4)));
+        PairValueSet((std.dg*)self, ForwardIntArg((int*)_Right), ForwardHandlerArg((MessageHandler**)((nint)_Right + 4)));
         return self;
     }
 
@@ -3487,12 +3487,12 @@ internal partial class Module1
         return IntUninitCopy(_First, _Last, _Ptr, (std.de*)((nint)self + 12));
     }
 
-    internal static unsafe al** ForwardHandlerArg(al** _Arg)
+    internal static unsafe MessageHandler** ForwardHandlerArg(MessageHandler** _Arg)
     {
         return _Arg;
     }
 
-    internal static unsafe std.dg* PairValueSet(std.dg* self, int* _Val1, al** _Val2)
+    internal static unsafe std.dg* PairValueSet(std.dg* self, int* _Val1, MessageHandler** _Val2)
     {
         *(int*)self = *ForwardIntArg(_Val1);
         *(int*)((nint)self + 4) = *(int*)ForwardHandlerArg(_Val2);

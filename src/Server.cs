@@ -151,7 +151,7 @@ internal partial class Module1
         {
             g_service_manager = ServiceManagerInit((SandboxPIServiceManager*)@new(20));
             SignalInitEvent(self, (void*)*(int*)((nint)self + 12));
-            ipc.am* channel = ChannelInit((ipc.am*)@new(8), g_ipc_transport);
+            ipc.Channel* channel = ChannelInit((ipc.Channel*)@new(8), g_ipc_transport);
             MsgDispatch* dispatch = MsgDispatchInit((MsgDispatch*)@new(4));
             status = ChannelReceiveLoop(channel, dispatch);
             delete((void*)dispatch);
@@ -293,10 +293,10 @@ internal partial class Module1
     /// closes (status 0), on a malformed frame (uint.MaxValue), or when a handler answers with a
     /// failure status, which it returns.
     /// </summary>
-    internal static unsafe uint ChannelReceiveLoop(ipc.am* self, MsgDispatch* dispatch)
+    internal static unsafe uint ChannelReceiveLoop(ipc.Channel* self, MsgDispatch* dispatch)
     {
-        ipc.am.RxHandler* handler = RxHandlerInit((ipc.am.RxHandler*)@new(712));
-        ipc.cz* decoder = DecoderInit((ipc.cz*)@new(56), handler);
+        ipc.Channel.RxHandler* handler = RxHandlerInit((ipc.Channel.RxHandler*)@new(712));
+        ipc.Decoder* decoder = DecoderInit((ipc.Decoder*)@new(56), handler);
         ipc.WireType** args = stackalloc ipc.WireType*[10];
         uint status = 0;
         uint size;
@@ -311,12 +311,12 @@ internal partial class Module1
                 }
                 DecoderAppend(decoder, data, size);
             }
-            ipc.cz.Result result = DecoderProcess(decoder);
-            if (result == ipc.cz.Result.Error)
+            ipc.Decoder.Result result = DecoderProcess(decoder);
+            if (result == ipc.Decoder.Result.Error)
             {
                 status = uint.MaxValue;
             }
-            else if (result == ipc.cz.Result.Complete)
+            else if (result == ipc.Decoder.Result.Complete)
             {
                 int id = RxHandlerMessageId(handler);
                 int count = (int)RxHandlerArgumentCount(handler);
@@ -339,7 +339,7 @@ internal partial class Module1
     /// <summary>
     /// Sends a message whose one argument is an int.
     /// </summary>
-    internal static unsafe uint ChannelSend(ipc.am* self, int msg_id, int value)
+    internal static unsafe uint ChannelSend(ipc.Channel* self, int msg_id, int value)
     {
         ipc.Encoder encoder = default;
         uint size;

@@ -14,7 +14,7 @@ internal partial class Module1
     /// <summary>
     /// The running service manager's handler for an id, or null.
     /// </summary>
-    internal static unsafe al* ServiceManagerFindHandler(int msg_id)
+    internal static unsafe MessageHandler* ServiceManagerFindHandler(int msg_id)
     {
         if (g_service_manager == null)
         {
@@ -37,7 +37,7 @@ internal partial class Module1
     /// The handler for a message id: found in the map or, the first time a service's request id
     /// is asked for, created and added at the lower bound. Ids with no service give null.
     /// </summary>
-    internal static unsafe al* FindServiceHandler(SandboxPIServiceManager* self, int msg_id)
+    internal static unsafe MessageHandler* FindServiceHandler(SandboxPIServiceManager* self, int msg_id)
     {
         std.ca* map = (std.ca*)((nint)self + 4);
         std.cb where;
@@ -46,7 +46,7 @@ internal partial class Module1
         MapLowerBound(map, &where, &msg_id);
         if (TreeIteratorEqual((std.ae*)&where, (std.ae*)MapEnd(map, &end)) || KeyLess((std.af*)map, &msg_id, PairKey(MapIteratorArrow(&where))))
         {
-            al* handler = ServiceCreate(msg_id);
+            MessageHandler* handler = ServiceCreate(msg_id);
             if (handler == null)
             {
                 return null;
@@ -54,14 +54,14 @@ internal partial class Module1
             PairInit(&pair, &msg_id, &handler);
             MapInsertAt(map, &where, *(std.ae*)&where, &pair);
         }
-        return (al*)*(int*)((nint)MapIteratorArrow(&where) + 4);
+        return (MessageHandler*)*(int*)((nint)MapIteratorArrow(&where) + 4);
     }
 
     /// <summary>
     /// Constructs the service for a request id: its class number (2 to 9) at 0. Each reply id is
     /// its request id + 1.
     /// </summary>
-    internal static unsafe al* ServiceCreate(int msg_id)
+    internal static unsafe MessageHandler* ServiceCreate(int msg_id)
     {
         int classNumber;
         switch (msg_id)
@@ -76,7 +76,7 @@ internal partial class Module1
         case 114: classNumber = 9; break;
         default: return null;
         }
-        al* service = (al*)@new(8);
+        MessageHandler* service = (MessageHandler*)@new(8);
         *(int*)service = classNumber;
         return service;
     }
@@ -84,7 +84,7 @@ internal partial class Module1
     /// <summary>
     /// The message handlers' OnMessage: the class number picks the class's method.
     /// </summary>
-    internal static unsafe uint HandlerOnMessage(al* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint HandlerOnMessage(MessageHandler* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         switch (*(int*)self)
         {
@@ -129,49 +129,49 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(an* self, void** value)
+    internal static unsafe bool ArgumentGet(PluginCanRunArgument* self, void** value)
     {
         return ArgumentGetPointer((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(ao* self, void** value)
+    internal static unsafe bool ArgumentGet(ShowWelcomePageArgument* self, void** value)
     {
         return ArgumentGetPointer((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(ap* self, void** value)
+    internal static unsafe bool ArgumentGet(ShowAboutDialogArgument* self, void** value)
     {
         return ArgumentGetPointer((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(aq* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(SaveToSharePointArgument* self, std.ak* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(ar* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(UrlIsAValidSharePointLocationArgument* self, std.ak* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(at* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(ThereIsALocalLocationArgument* self, std.ak* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(au* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(OpenFromExplorerAppArgument* self, std.ak* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(av* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(LaunchUrlArgument* self, std.ak* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
@@ -187,9 +187,9 @@ internal partial class Module1
         return accepted ? 0 : uint.MaxValue;
     }
 
-    internal static unsafe uint UnpackArguments(ipc.bc* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.PluginCanRunArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        an argument;
+        PluginCanRunArgument argument;
         void* window;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &window))
         {
@@ -198,9 +198,9 @@ internal partial class Module1
         return ServiceCall(ch, msg_id, &PluginCanRun, window);
     }
 
-    internal static unsafe uint UnpackArguments(ipc.bf* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.ShowWelcomePageArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        ao argument;
+        ShowWelcomePageArgument argument;
         void* window;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &window))
         {
@@ -209,9 +209,9 @@ internal partial class Module1
         return ServiceCall(ch, msg_id, &ShowWelcomePage, window);
     }
 
-    internal static unsafe uint UnpackArguments(ipc.bi* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.ShowAboutDialogArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        ap argument;
+        ShowAboutDialogArgument argument;
         void* window;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &window))
         {
@@ -220,9 +220,9 @@ internal partial class Module1
         return ServiceCall(ch, msg_id, &ShowAboutDialog, window);
     }
 
-    internal static unsafe uint UnpackArguments(ipc.bl* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.SaveToSharePointArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        aq argument;
+        SaveToSharePointArgument argument;
         std.ak path;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &path))
         {
@@ -231,9 +231,9 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &SaveToSharePoint, &path);
     }
 
-    internal static unsafe uint UnpackArguments(ipc.bo* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.UrlIsAValidSharePointLocationArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        ar argument;
+        UrlIsAValidSharePointLocationArgument argument;
         std.ak url;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
@@ -242,9 +242,9 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &UrlIsAValidSharePointLocation, &url);
     }
 
-    internal static unsafe uint UnpackArguments(ipc.br* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.ThereIsALocalLocationArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        at argument;
+        ThereIsALocalLocationArgument argument;
         std.ak url;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
@@ -253,9 +253,9 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &ThereIsALocalLocation, &url);
     }
 
-    internal static unsafe uint UnpackArguments(ipc.bu* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.OpenFromExplorerAppArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        au argument;
+        OpenFromExplorerAppArgument argument;
         std.ak path;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &path))
         {
@@ -264,9 +264,9 @@ internal partial class Module1
         return ServiceCallText(ch, msg_id, &OpenFromExplorerApp, &path);
     }
 
-    internal static unsafe uint UnpackArguments(ipc.bx* self, int msg_id, ipc.am* ch, ipc.WireType** args, int count)
+    internal static unsafe uint UnpackArguments(ipc.LaunchUrlArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
-        av argument;
+        LaunchUrlArgument argument;
         std.ak url;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
@@ -278,7 +278,7 @@ internal partial class Module1
     /// <summary>
     /// Passes a URL or path to the server as a BSTR. The string is released here.
     /// </summary>
-    internal static unsafe uint ServiceCallText(ipc.am* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, std.ak* text)
+    internal static unsafe uint ServiceCallText(ipc.Channel* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, std.ak* text)
     {
         _bstr_t bstr;
         ushort* wide = SysAllocStringByteLen((sbyte*)WideStringCStr(text), WideStringSize(text) * 2);
@@ -294,9 +294,9 @@ internal partial class Module1
     /// reply id (msg_id + 1) and one int: the method's result, or the code of the COM error it
     /// raised.
     /// </summary>
-    internal static unsafe uint ServiceCall(ipc.am* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, void* argument)
+    internal static unsafe uint ServiceCall(ipc.Channel* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, void* argument)
     {
-        az server;
+        IVelviZoComServerPtr server;
         int result;
         try
         {
@@ -321,7 +321,7 @@ internal partial class Module1
     /// <summary>
     /// Creates the object and makes sure its server runs.
     /// </summary>
-    internal static unsafe int ComPtrCreateInstance(az* self, _GUID* clsid, IUnknown* pOuter, uint dwClsContext)
+    internal static unsafe int ComPtrCreateInstance(IVelviZoComServerPtr* self, _GUID* clsid, IUnknown* pOuter, uint dwClsContext)
     {
         void* server = null;
         int hr = CoCreateInstance(clsid, pOuter, dwClsContext, ServerInterfaceId(), &server);
@@ -333,7 +333,7 @@ internal partial class Module1
         return hr;
     }
 
-    internal static unsafe az* ComPtrAttach(az* self, int p)
+    internal static unsafe IVelviZoComServerPtr* ComPtrAttach(IVelviZoComServerPtr* self, int p)
     {
         if (p != 0)
         {
@@ -344,7 +344,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe void ComPtrReleaseInterface(az* self)
+    internal static unsafe void ComPtrReleaseInterface(IVelviZoComServerPtr* self)
     {
         void* server = (void*)*(int*)self;
         if (server != null)

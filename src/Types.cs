@@ -266,7 +266,7 @@ namespace ipc
     /// ints left 44, read offset 48, last result 52.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 56)]
-    internal struct cz
+    internal struct Decoder
     {
         internal enum Result
         {
@@ -281,7 +281,7 @@ namespace ipc
     /// The channel: transport 0, -1 at 4.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct am
+    internal struct Channel
     {
         /// <summary>
         /// The argument list at 0, the message id at 708.
@@ -294,34 +294,34 @@ namespace ipc
     /// The argument list: count 0, then eleven 64-byte WireType slots from 4.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 708)]
-    internal struct db { }
+    internal struct ArgList { }
 
     /// <summary>
     /// The services' argument unpackers, each at byte 5 of its service.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bc { }
+    internal struct PluginCanRunArgs { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bf { }
+    internal struct ShowWelcomePageArgs { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bi { }
+    internal struct ShowAboutDialogArgs { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bl { }
+    internal struct SaveToSharePointArgs { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bo { }
+    internal struct UrlIsAValidSharePointLocationArgs { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct br { }
+    internal struct ThereIsALocalLocationArgs { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bu { }
+    internal struct OpenFromExplorerAppArgs { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bx { }
+    internal struct LaunchUrlArgs { }
 }
 
 namespace VelviZoCom
@@ -334,12 +334,9 @@ namespace VelviZoCom
 }
 
 /// <summary>
-/// Message handlers (al and MessageHandler are the base, BadMessageRecv, MsgDispatch and the
-/// services) hold the number of their class at 0, in place of a vtable.
+/// Message handlers (MessageHandler is the base, BadMessageRecv, MsgDispatch and the services)
+/// hold the number of their class at 0, in place of a vtable.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct al { }
-
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct MessageHandler { }
 
@@ -386,40 +383,37 @@ internal struct SandboxPIServiceManager { }
 /// One argument converter per service: the argument's slot at 0.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct an { }
+internal struct PluginCanRunArgument { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ao { }
+internal struct ShowWelcomePageArgument { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ap { }
+internal struct ShowAboutDialogArgument { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct aq { }
+internal struct SaveToSharePointArgument { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ar { }
+internal struct UrlIsAValidSharePointLocationArgument { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct at { }
+internal struct ThereIsALocalLocationArgument { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct au { }
+internal struct OpenFromExplorerAppArgument { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct av { }
+internal struct LaunchUrlArgument { }
 
 /// <summary>
 /// A COM pointer to IVelviZoComServer at 0.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct az { }
+internal struct IVelviZoComServerPtr { }
 
-internal static class a
-{
-    [StructLayout(LayoutKind.Sequential, Size = 4096)]
-    internal struct cw { }
-}
+[StructLayout(LayoutKind.Sequential, Size = 4096)]
+internal struct PathBuffer { }
 
 /// <summary>
 /// The shared data block at 0.

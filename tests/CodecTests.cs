@@ -46,13 +46,13 @@ public unsafe class CodecTests
         return frame;
     }
 
-    private static ipc.cz* NewDecoder()
+    private static ipc.Decoder* NewDecoder()
     {
-        ipc.am.RxHandler* handler = Module1.RxHandlerInit((ipc.am.RxHandler*)Module1.@new(712));
-        return Module1.DecoderInit((ipc.cz*)Module1.@new(56), handler);
+        ipc.Channel.RxHandler* handler = Module1.RxHandlerInit((ipc.Channel.RxHandler*)Module1.@new(712));
+        return Module1.DecoderInit((ipc.Decoder*)Module1.@new(56), handler);
     }
 
-    private static ipc.cz.Result Feed(ipc.cz* decoder, byte[] frame, int from, int count)
+    private static ipc.Decoder.Result Feed(ipc.Decoder* decoder, byte[] frame, int from, int count)
     {
         fixed (byte* bytes = frame)
         {
@@ -61,9 +61,9 @@ public unsafe class CodecTests
         return Module1.DecoderProcess(decoder);
     }
 
-    private static ipc.WireType* Argument(ipc.cz* decoder, uint index, int type)
+    private static ipc.WireType* Argument(ipc.Decoder* decoder, uint index, int type)
     {
-        ipc.WireType* slot = Module1.RxHandlerArgument((ipc.am.RxHandler*)*(int*)decoder, index);
+        ipc.WireType* slot = Module1.RxHandlerArgument((ipc.Channel.RxHandler*)*(int*)decoder, index);
         Assert.Equal(type, Module1.MultiTypeGetId((ipc.MultiType*)slot));
         return slot;
     }
@@ -72,9 +72,9 @@ public unsafe class CodecTests
     public void EncodedFrameDecodesToTheSameValuesAndTypes()
     {
         byte[] frame = MixedFrame();
-        ipc.cz* decoder = NewDecoder();
-        Assert.Equal(ipc.cz.Result.Complete, Feed(decoder, frame, 0, frame.Length));
-        ipc.am.RxHandler* handler = (ipc.am.RxHandler*)*(int*)decoder;
+        ipc.Decoder* decoder = NewDecoder();
+        Assert.Equal(ipc.Decoder.Result.Complete, Feed(decoder, frame, 0, frame.Length));
+        ipc.Channel.RxHandler* handler = (ipc.Channel.RxHandler*)*(int*)decoder;
         Assert.Equal(7, Module1.RxHandlerMessageId(handler));
         Assert.Equal(5u, Module1.RxHandlerArgumentCount(handler));
         Assert.Equal(42, *(int*)Argument(decoder, 0, (int)ipc.ArgType.Int));
@@ -94,10 +94,10 @@ public unsafe class CodecTests
     public void FrameSplitInTwoAsksForMoreDataThenCompletes()
     {
         byte[] frame = MixedFrame();
-        ipc.cz* decoder = NewDecoder();
-        Assert.Equal(ipc.cz.Result.NeedData, Feed(decoder, frame, 0, 30));
+        ipc.Decoder* decoder = NewDecoder();
+        Assert.Equal(ipc.Decoder.Result.NeedData, Feed(decoder, frame, 0, 30));
         Assert.True(Module1.DecoderNeedsData(decoder));
-        Assert.Equal(ipc.cz.Result.Complete, Feed(decoder, frame, 30, frame.Length - 30));
+        Assert.Equal(ipc.Decoder.Result.Complete, Feed(decoder, frame, 30, frame.Length - 30));
     }
 
     /// <summary>
@@ -115,13 +115,13 @@ public unsafe class CodecTests
     {
         byte[] frame = MixedFrame();
         System.BitConverter.GetBytes(value).CopyTo(frame, index < 0 ? frame.Length - 4 : index * 4);
-        Assert.Equal(ipc.cz.Result.Error, Feed(NewDecoder(), frame, 0, frame.Length));
+        Assert.Equal(ipc.Decoder.Result.Error, Feed(NewDecoder(), frame, 0, frame.Length));
     }
 
     [Fact]
     public void DecoderRefusesMoreThanTenArguments()
     {
         byte[] frame = Client.Frame(100, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11);
-        Assert.Equal(ipc.cz.Result.Error, Feed(NewDecoder(), frame, 0, frame.Length));
+        Assert.Equal(ipc.Decoder.Result.Error, Feed(NewDecoder(), frame, 0, frame.Length));
     }
 }

@@ -28,7 +28,7 @@ public unsafe class ContainerTests
         foreach (int key in keys)
         {
             int k = key;
-            al* handler = (al*)(1000 + key);
+            MessageHandler* handler = (MessageHandler*)(1000 + key);
             Module1.MapLowerBound(map, &where, &k);
             Module1.PairInit(&pair, &k, &handler);
             Module1.MapInsertAt(map, &where, *(std.ae*)&where, &pair);
