@@ -90,7 +90,7 @@ internal static class Client
     internal static unsafe byte[] Frame(int id, params object[] args)
     {
         ipc.Encoder encoder = default;
-        std.ak text;
+        std.WideString text;
         uint size;
         Module1.EncoderInit(&encoder, args.Length);
         foreach (object argument in args)

@@ -25,8 +25,8 @@ internal partial class Module1
     internal static unsafe ipc.MultiType* MultiTypeInit(ipc.MultiType* self)
     {
         *(int*)self = 0;
-        StringTidy((std.aj*)((nint)self + 4), false, 0);
-        WideStringTidy((std.ak*)((nint)self + 32), false, 0);
+        StringTidy((std.NarrowString*)((nint)self + 4), false, 0);
+        WideStringTidy((std.WideString*)((nint)self + 32), false, 0);
         MultiTypeSetId(self, 0);
         return self;
     }
@@ -34,15 +34,15 @@ internal partial class Module1
     internal static unsafe void MultiTypeAssign(ipc.MultiType* self, ipc.MultiType* other)
     {
         *(int*)self = *(int*)other;
-        StringAssignAll((std.aj*)((nint)self + 4), (std.aj*)((nint)other + 4));
-        WideStringAssignAll((std.ak*)((nint)self + 32), (std.ak*)((nint)other + 32));
+        StringAssignAll((std.NarrowString*)((nint)self + 4), (std.NarrowString*)((nint)other + 4));
+        WideStringAssignAll((std.WideString*)((nint)self + 32), (std.WideString*)((nint)other + 32));
         MultiTypeSetId(self, MultiTypeGetId(other));
     }
 
     internal static unsafe void MultiTypeRelease(ipc.MultiType* self)
     {
-        StringTidy((std.aj*)((nint)self + 4), true, 0);
-        WideStringTidy((std.ak*)((nint)self + 32), true, 0);
+        StringTidy((std.NarrowString*)((nint)self + 4), true, 0);
+        WideStringTidy((std.WideString*)((nint)self + 32), true, 0);
     }
 
     internal static unsafe ipc.Channel.RxHandler* RxHandlerInit(ipc.Channel.RxHandler* self)
@@ -97,14 +97,14 @@ internal partial class Module1
     {
         int size = DecoderReadInt(self);
         sbyte* data = DecoderReadData(self, size);
-        StringAssign((std.aj*)((nint)RxHandlerNextArgument((ipc.Channel.RxHandler*)*(int*)self, type) + 4), data, (uint)size);
+        StringAssign((std.NarrowString*)((nint)RxHandlerNextArgument((ipc.Channel.RxHandler*)*(int*)self, type) + 4), data, (uint)size);
     }
 
     internal static unsafe void DecoderReadWideString(ipc.Decoder* self, int type)
     {
         int size = DecoderReadInt(self);
         ushort* data = (ushort*)DecoderReadData(self, size * 2);
-        WideStringAssign((std.ak*)((nint)RxHandlerNextArgument((ipc.Channel.RxHandler*)*(int*)self, type) + 32), data, (uint)size);
+        WideStringAssign((std.WideString*)((nint)RxHandlerNextArgument((ipc.Channel.RxHandler*)*(int*)self, type) + 32), data, (uint)size);
     }
 
     internal static unsafe void IntVectorClear(std.da* self)

@@ -16,7 +16,7 @@ internal partial class Module1
     /// The characters: the heap block at 0 once the capacity at 20 reaches 16, else the buffer
     /// inside the object.
     /// </summary>
-    internal static unsafe sbyte* StringPtr(std.aj* self)
+    internal static unsafe sbyte* StringPtr(std.NarrowString* self)
     {
         if (16 <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -28,7 +28,7 @@ internal partial class Module1
     /// <summary>
     /// Wide characters: inline while the capacity is under 8.
     /// </summary>
-    internal static unsafe ushort* WideStringPtr(std.ak* self)
+    internal static unsafe ushort* WideStringPtr(std.WideString* self)
     {
         if (8 <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -40,13 +40,13 @@ internal partial class Module1
     /// <summary>
     /// Sets the size and writes the terminating zero after it.
     /// </summary>
-    internal static unsafe void StringSetSize(std.aj* self, uint _Newsize)
+    internal static unsafe void StringSetSize(std.NarrowString* self, uint _Newsize)
     {
         *(int*)((nint)self + 16) = (int)_Newsize;
         StringPtr(self)[_Newsize] = 0;
     }
 
-    internal static unsafe void WideStringSetSize(std.ak* self, uint _Newsize)
+    internal static unsafe void WideStringSetSize(std.WideString* self, uint _Newsize)
     {
         *(int*)((nint)self + 16) = (int)_Newsize;
         WideStringPtr(self)[_Newsize] = 0;
@@ -56,7 +56,7 @@ internal partial class Module1
     /// Assigns _Count chars from _Ptr, zero bytes included. A pointer into this string's own
     /// characters goes through StringAssignRange, which handles the overlap.
     /// </summary>
-    internal static unsafe std.aj* StringAssign(std.aj* self, sbyte* _Ptr, uint _Count)
+    internal static unsafe std.NarrowString* StringAssign(std.NarrowString* self, sbyte* _Ptr, uint _Count)
     {
         if (StringInside(self, _Ptr))
         {
@@ -70,7 +70,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe std.ak* WideStringAssign(std.ak* self, ushort* _Ptr, uint _Count)
+    internal static unsafe std.WideString* WideStringAssign(std.WideString* self, ushort* _Ptr, uint _Count)
     {
         if (WideStringInside(self, _Ptr))
         {
@@ -87,13 +87,13 @@ internal partial class Module1
     /// <summary>
     /// Constructs the string at self as a copy of _Right.
     /// </summary>
-    internal static unsafe std.aj* StringCopyInit(std.aj* self, std.aj* _Right)
+    internal static unsafe std.NarrowString* StringCopyInit(std.NarrowString* self, std.NarrowString* _Right)
     {
         StringTidy(self, false, 0);
         return StringAssignAll(self, _Right);
     }
 
-    internal static unsafe std.ak* WideStringCopyInit(std.ak* self, std.ak* _Right)
+    internal static unsafe std.WideString* WideStringCopyInit(std.WideString* self, std.WideString* _Right)
     {
         WideStringTidy(self, false, 0);
         return WideStringAssignAll(self, _Right);
@@ -103,7 +103,7 @@ internal partial class Module1
     /// Moves the characters to a heap block for at least _Newsize chars, rounded up to 16n - 1,
     /// keeping the first _Oldlen of them.
     /// </summary>
-    internal static unsafe void StringReallocate(std.aj* self, uint _Newsize, uint _Oldlen)
+    internal static unsafe void StringReallocate(std.NarrowString* self, uint _Newsize, uint _Oldlen)
     {
         uint capacity = _Newsize | 15;
         sbyte* buffer = CharAllocatorAllocate((std.cd*)((nint)self + 24), capacity + 1);
@@ -120,7 +120,7 @@ internal partial class Module1
     /// <summary>
     /// Wide counterpart of StringReallocate; capacities are 8n - 1.
     /// </summary>
-    internal static unsafe void WideStringReallocate(std.ak* self, uint _Newsize, uint _Oldlen)
+    internal static unsafe void WideStringReallocate(std.WideString* self, uint _Newsize, uint _Oldlen)
     {
         uint capacity = _Newsize | 7;
         ushort* buffer = WideCharAllocatorAllocate((std.ce*)((nint)self + 24), capacity + 1);
@@ -137,22 +137,22 @@ internal partial class Module1
     /// <summary>
     /// The string and vector length and range errors are raised as managed exceptions.
     /// </summary>
-    internal static unsafe void StringLengthError(std.aj* self)
+    internal static unsafe void StringLengthError(std.NarrowString* self)
     {
         throw new global::System.ArgumentException("string too long");
     }
 
-    internal static unsafe void WideStringLengthError(std.ak* self)
+    internal static unsafe void WideStringLengthError(std.WideString* self)
     {
         throw new global::System.ArgumentException("string too long");
     }
 
-    internal static unsafe void StringRangeError(std.aj* self)
+    internal static unsafe void StringRangeError(std.NarrowString* self)
     {
         throw new global::System.ArgumentOutOfRangeException("_Off", "invalid string position");
     }
 
-    internal static unsafe void WideStringRangeError(std.ak* self)
+    internal static unsafe void WideStringRangeError(std.WideString* self)
     {
         throw new global::System.ArgumentOutOfRangeException("_Off", "invalid string position");
     }
@@ -400,14 +400,14 @@ internal partial class Module1
         return s;
     }
 
-    internal static unsafe std.cy* IteratorBoolPairBaseInit(std.cy* self, std.cb* _Val1, bool* _Val2)
+    internal static unsafe std.IteratorBoolPairBase* IteratorBoolPairBaseInit(std.IteratorBoolPairBase* self, std.cb* _Val1, bool* _Val2)
     {
         *(int*)self = *(int*)_Val1;
         *(bool*)((nint)self + 4) = *_Val2;
         return self;
     }
 
-    internal static unsafe std.cy* IteratorBoolPairBaseMoveInit(std.cy* self, std.cb* _Val1, bool* _Val2)
+    internal static unsafe std.IteratorBoolPairBase* IteratorBoolPairBaseMoveInit(std.IteratorBoolPairBase* self, std.cb* _Val1, bool* _Val2)
     {
         return IteratorBoolPairBaseInit(self, _Val1, _Val2);
     }

@@ -541,14 +541,14 @@ internal partial class Module1
     /// The narrow string lives at offset 4 and the wide string at offset 32. Scalars share offset 0
     /// with the pointer value.
     /// </summary>
-    internal static unsafe void WireTypeGetString(ipc.WireType* self, std.aj* @out)
+    internal static unsafe void WireTypeGetString(ipc.WireType* self, std.NarrowString* @out)
     {
-        StringCopyInit(@out, (std.aj*)((nint)self + 4));
+        StringCopyInit(@out, (std.NarrowString*)((nint)self + 4));
     }
 
-    internal static unsafe void WireTypeGetWideString(ipc.WireType* self, std.ak* @out)
+    internal static unsafe void WireTypeGetWideString(ipc.WireType* self, std.WideString* @out)
     {
-        WideStringCopyInit(@out, (std.ak*)((nint)self + 32));
+        WideStringCopyInit(@out, (std.WideString*)((nint)self + 32));
     }
 
     internal static unsafe void WireTypeSet(ipc.WireType* self, int v)
@@ -604,13 +604,13 @@ internal partial class Module1
         }
         else
         {
-            StringAssign((std.aj*)((nint)self + 4), pc);
+            StringAssign((std.NarrowString*)((nint)self + 4), pc);
         }
     }
 
-    internal static unsafe void WireTypeSet(ipc.WireType* self, std.aj* v)
+    internal static unsafe void WireTypeSet(ipc.WireType* self, std.NarrowString* v)
     {
-        StringAssignCopy((std.aj*)((nint)self + 4), v);
+        StringAssignCopy((std.NarrowString*)((nint)self + 4), v);
     }
 
     /// <summary>
@@ -625,13 +625,13 @@ internal partial class Module1
         }
         else
         {
-            WideStringAssign((std.ak*)((nint)self + 32), pc);
+            WideStringAssign((std.WideString*)((nint)self + 32), pc);
         }
     }
 
-    internal static unsafe void WireTypeSet(ipc.WireType* self, std.ak* v)
+    internal static unsafe void WireTypeSet(ipc.WireType* self, std.WideString* v)
     {
-        WideStringAssign((std.ak*)((nint)self + 32), v);
+        WideStringAssign((std.WideString*)((nint)self + 32), v);
     }
 
     /// <summary>
@@ -647,7 +647,7 @@ internal partial class Module1
         }
         else
         {
-            StringAssign((std.aj*)((nint)self + 4), (sbyte*)*(int*)((nint)ba + 4), (uint)(*(int*)ba));
+            StringAssign((std.NarrowString*)((nint)self + 4), (sbyte*)*(int*)((nint)ba + 4), (uint)(*(int*)ba));
         }
     }
 
@@ -690,7 +690,7 @@ internal partial class Module1
     /// bytes. A zero length writes no data ints.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool EncoderAddString(ipc.Encoder* self, std.aj* s, int tag)
+    internal static unsafe bool EncoderAddString(ipc.Encoder* self, std.NarrowString* s, int tag)
     {
         EncoderPushInt(self, tag | 1073741824);
         EncoderAppendInt(self, StringSize(s));
@@ -706,7 +706,7 @@ internal partial class Module1
     /// these flag bits, so tags must stay below bit 30.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool EncoderAddWideString(ipc.Encoder* self, std.ak* s, int tag)
+    internal static unsafe bool EncoderAddWideString(ipc.Encoder* self, std.WideString* s, int tag)
     {
         EncoderPushInt(self, tag | int.MinValue);
         EncoderAppendInt(self, WideStringSize(s));
@@ -1194,57 +1194,57 @@ internal partial class Module1
         TreeRelease((std.ca*)self);
     }
 
-    internal static unsafe std.aj* StringAssign(std.aj* self, std.aj* _Right)
+    internal static unsafe std.NarrowString* StringAssign(std.NarrowString* self, std.NarrowString* _Right)
     {
         return StringAssignAll(self, ForwardString(_Right));
     }
 
-    internal static unsafe std.aj* StringAssignCopy(std.aj* self, std.aj* _Right)
+    internal static unsafe std.NarrowString* StringAssignCopy(std.NarrowString* self, std.NarrowString* _Right)
     {
         return StringAssignAll(self, _Right);
     }
 
-    internal static unsafe std.aj* StringAssign(std.aj* self, sbyte* _Ptr)
+    internal static unsafe std.NarrowString* StringAssign(std.NarrowString* self, sbyte* _Ptr)
     {
         return StringAssignCString(self, _Ptr);
     }
 
-    internal static unsafe sbyte* StringAt(std.aj* self, uint _Off)
+    internal static unsafe sbyte* StringAt(std.NarrowString* self, uint _Off)
     {
         return (sbyte*)((nint)StringPtr(self) + (int)_Off);
     }
 
-    internal static unsafe sbyte* StringCStr(std.aj* self)
+    internal static unsafe sbyte* StringCStr(std.NarrowString* self)
     {
         return StringPtr(self);
     }
 
-    internal static unsafe uint StringSize(std.aj* self)
+    internal static unsafe uint StringSize(std.NarrowString* self)
     {
         return (uint)(*(int*)((nint)self + 16));
     }
 
-    internal static unsafe std.ak* WideStringAssign(std.ak* self, std.ak* _Right)
+    internal static unsafe std.WideString* WideStringAssign(std.WideString* self, std.WideString* _Right)
     {
         return WideStringAssignAll(self, _Right);
     }
 
-    internal static unsafe std.ak* WideStringAssign(std.ak* self, ushort* _Ptr)
+    internal static unsafe std.WideString* WideStringAssign(std.WideString* self, ushort* _Ptr)
     {
         return WideStringAssignCString(self, _Ptr);
     }
 
-    internal static unsafe ushort* WideStringAt(std.ak* self, uint _Off)
+    internal static unsafe ushort* WideStringAt(std.WideString* self, uint _Off)
     {
         return (ushort*)((nint)WideStringPtr(self) + (int)(_Off * 2));
     }
 
-    internal static unsafe ushort* WideStringCStr(std.ak* self)
+    internal static unsafe ushort* WideStringCStr(std.WideString* self)
     {
         return WideStringPtr(self);
     }
 
-    internal static unsafe uint WideStringSize(std.ak* self)
+    internal static unsafe uint WideStringSize(std.WideString* self)
     {
         return (uint)(*(int*)((nint)self + 16));
     }
@@ -1441,7 +1441,7 @@ internal partial class Module1
         return !TreeIteratorEqual(self, _Right);
     }
 
-    internal static unsafe std.aj* StringAssignAll(std.aj* self, std.aj* _Right)
+    internal static unsafe std.NarrowString* StringAssignAll(std.NarrowString* self, std.NarrowString* _Right)
     {
         return StringAssignRange(self, _Right, 0, StringNpos);
     }
@@ -1451,7 +1451,7 @@ internal partial class Module1
     /// out_of_range. When assigning to itself, it trims the tail and then the head in place, so the
     /// source is not read after it changes.
     /// </summary>
-    internal static unsafe std.aj* StringAssignRange(std.aj* self, std.aj* _Right, uint _Roff, uint _Count)
+    internal static unsafe std.NarrowString* StringAssignRange(std.NarrowString* self, std.NarrowString* _Right, uint _Roff, uint _Count)
     {
         if (StringSize(_Right) < _Roff)
         {
@@ -1477,7 +1477,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe std.aj* StringAssignCString(std.aj* self, sbyte* _Ptr)
+    internal static unsafe std.NarrowString* StringAssignCString(std.NarrowString* self, sbyte* _Ptr)
     {
         return StringAssign(self, _Ptr, NarrowLength(_Ptr));
     }
@@ -1487,7 +1487,7 @@ internal partial class Module1
     /// chars can live in the in-object buffer, so shrinking with _Trim moves the data back there.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StringGrow(std.aj* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
+    internal static unsafe bool StringGrow(std.NarrowString* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
     {
         if (StringMaxSize(self) < _Newsize)
         {
@@ -1518,7 +1518,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StringInside(std.aj* self, sbyte* _Ptr)
+    internal static unsafe bool StringInside(std.NarrowString* self, sbyte* _Ptr)
     {
         bool result;
         // Checks whether _Ptr points into this string's current characters, for handling aliasing.
@@ -1538,7 +1538,7 @@ internal partial class Module1
     /// When heap storage is in use (capacity 16 or more), up to _Newsize chars are copied back into
     /// the object before the heap block is freed. Capacity then resets to 15, the in-object limit.
     /// </summary>
-    internal static unsafe void StringTidy(std.aj* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    internal static unsafe void StringTidy(std.NarrowString* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
     {
         if (_Built && 16 <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -1554,13 +1554,13 @@ internal partial class Module1
         StringSetSize(self, _Newsize);
     }
 
-    internal static unsafe std.cg* StringValInit(std.cg* self, std.cd* _Al)
+    internal static unsafe std.NarrowStringVal* StringValInit(std.NarrowStringVal* self, std.cd* _Al)
     {
         CharAllocatorInit((std.cd*)((nint)self + 24), _Al);
         return self;
     }
 
-    internal static unsafe void StringValRelease(std.cg* self)
+    internal static unsafe void StringValRelease(std.NarrowStringVal* self)
     {
     }
 
@@ -1575,7 +1575,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe std.ak* WideStringAssignAll(std.ak* self, std.ak* _Right)
+    internal static unsafe std.WideString* WideStringAssignAll(std.WideString* self, std.WideString* _Right)
     {
         return WideStringAssignRange(self, _Right, 0, WideStringNpos);
     }
@@ -1584,7 +1584,7 @@ internal partial class Module1
     /// Wide counterpart of StringAssignRange. Offsets and counts are in UTF-16 units, and scaled by
     /// 2 for byte addresses.
     /// </summary>
-    internal static unsafe std.ak* WideStringAssignRange(std.ak* self, std.ak* _Right, uint _Roff, uint _Count)
+    internal static unsafe std.WideString* WideStringAssignRange(std.WideString* self, std.WideString* _Right, uint _Roff, uint _Count)
     {
         if (WideStringSize(_Right) < _Roff)
         {
@@ -1608,7 +1608,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe std.ak* WideStringAssignCString(std.ak* self, ushort* _Ptr)
+    internal static unsafe std.WideString* WideStringAssignCString(std.WideString* self, ushort* _Ptr)
     {
         return WideStringAssign(self, _Ptr, WideLength(_Ptr));
     }
@@ -1616,7 +1616,7 @@ internal partial class Module1
     /// <summary>
     /// Same as StringTidy, but the in-object limit is 8 wide chars, so the reset capacity is 7.
     /// </summary>
-    internal static unsafe void WideStringTidy(std.ak* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    internal static unsafe void WideStringTidy(std.WideString* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
     {
         if (_Built && 8 <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -1632,13 +1632,13 @@ internal partial class Module1
         WideStringSetSize(self, _Newsize);
     }
 
-    internal static unsafe std.ci* WideStringValInit(std.ci* self, std.ce* _Al)
+    internal static unsafe std.WideStringVal* WideStringValInit(std.WideStringVal* self, std.ce* _Al)
     {
         WideCharAllocatorInit((std.ce*)((nint)self + 24), _Al);
         return self;
     }
 
-    internal static unsafe void WideStringValRelease(std.ci* self)
+    internal static unsafe void WideStringValRelease(std.WideStringVal* self)
     {
     }
 
@@ -1840,7 +1840,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe std.aj* StringErase(std.aj* self, uint _Off, uint _Count)
+    internal static unsafe std.NarrowString* StringErase(std.NarrowString* self, uint _Off, uint _Count)
     {
         if ((uint)(*(int*)((nint)self + 16)) < _Off)
         {
@@ -1859,7 +1859,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe uint StringMaxSize(std.aj* self)
+    internal static unsafe uint StringMaxSize(std.NarrowString* self)
     {
         uint maximum = CharAllocatorMaxSize((std.cd*)((nint)self + 24));
         int result;
@@ -1874,7 +1874,7 @@ internal partial class Module1
         return (uint)result;
     }
 
-    internal static unsafe std.cd* StringGetAllocator(std.aj* self, std.cd* allocator)
+    internal static unsafe std.cd* StringGetAllocator(std.NarrowString* self, std.cd* allocator)
     {
         CharAllocatorInit(allocator, (std.cd*)((nint)self + 24));
         return allocator;
@@ -1885,12 +1885,12 @@ internal partial class Module1
         delete((void*)_Ptr);
     }
 
-    internal static unsafe std.ak* WideStringAppend(std.ak* self, std.ak* _Right)
+    internal static unsafe std.WideString* WideStringAppend(std.WideString* self, std.WideString* _Right)
     {
         return WideStringAppend(self, _Right, 0, WideStringNpos);
     }
 
-    internal static unsafe std.ak* WideStringErase(std.ak* self, uint _Off, uint _Count)
+    internal static unsafe std.WideString* WideStringErase(std.WideString* self, uint _Off, uint _Count)
     {
         if ((uint)(*(int*)((nint)self + 16)) < _Off)
         {
@@ -1909,14 +1909,14 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe std.ce* WideStringGetAllocator(std.ak* self, std.ce* allocator)
+    internal static unsafe std.ce* WideStringGetAllocator(std.WideString* self, std.ce* allocator)
     {
         WideCharAllocatorInit(allocator, (std.ce*)((nint)self + 24));
         return allocator;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool WideStringGrow(std.ak* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
+    internal static unsafe bool WideStringGrow(std.WideString* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
     {
         if (WideStringMaxSize(self) < _Newsize)
         {
@@ -2081,7 +2081,7 @@ internal partial class Module1
         return 0 < count ? count : 1;
     }
 
-    internal static unsafe std.ak* WideStringAppend(std.ak* self, std.ak* _Right, uint _Roff, uint _Count)
+    internal static unsafe std.WideString* WideStringAppend(std.WideString* self, std.WideString* _Right, uint _Roff, uint _Count)
     {
         if (WideStringSize(_Right) < _Roff)
         {
@@ -2110,7 +2110,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe uint WideStringMaxSize(std.ak* self)
+    internal static unsafe uint WideStringMaxSize(std.WideString* self)
     {
         uint maximum = WideCharAllocatorMaxSize((std.ce*)((nint)self + 24));
         int result;
@@ -2126,7 +2126,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool WideStringInside(std.ak* self, ushort* _Ptr)
+    internal static unsafe bool WideStringInside(std.WideString* self, ushort* _Ptr)
     {
         bool result;
         if (_Ptr == null || (nuint)_Ptr < (nuint)WideStringPtr(self) || (nuint)((nint)WideStringPtr(self) + *(int*)((nint)self + 16) * 2) <= (nuint)_Ptr)
@@ -2405,7 +2405,7 @@ internal partial class Module1
     /// and three zero bytes. The do-while writes one int even for an empty string, so callers skip
     /// empty strings.
     /// </summary>
-    internal static unsafe void EncoderPushString(ipc.Encoder* self, std.aj* s)
+    internal static unsafe void EncoderPushString(ipc.Encoder* self, std.NarrowString* s)
     {
         uint index = 0;
         uint packed;
@@ -2428,7 +2428,7 @@ internal partial class Module1
     /// <summary>
     /// Packs two UTF-16 units per int, so 3 chars take 2 ints.
     /// </summary>
-    internal static unsafe void EncoderPushWideString(ipc.Encoder* self, std.ak* s)
+    internal static unsafe void EncoderPushWideString(ipc.Encoder* self, std.WideString* s)
     {
         uint index = 0;
         uint packed;
@@ -2467,7 +2467,7 @@ internal partial class Module1
         return _Arg;
     }
 
-    internal static unsafe std.aj* ForwardString(std.aj* _Arg)
+    internal static unsafe std.NarrowString* ForwardString(std.NarrowString* _Arg)
     {
         return _Arg;
     }
@@ -2585,7 +2585,7 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe uint WideStringFind(std.ak* self, ushort* _Ptr, uint _Off)
+    internal static unsafe uint WideStringFind(std.WideString* self, ushort* _Ptr, uint _Off)
     {
         return WideStringFind(self, _Ptr, _Off, WideLength(_Ptr));
     }
@@ -2605,7 +2605,7 @@ internal partial class Module1
     /// empty needle matches at _Off if _Off is within the string. For "abcab", finding "ab" from
     /// offset 1 gives 3.
     /// </summary>
-    internal static unsafe uint WideStringFind(std.ak* self, ushort* _Ptr, uint _Off, uint _Count)
+    internal static unsafe uint WideStringFind(std.WideString* self, ushort* _Ptr, uint _Off, uint _Count)
     {
         uint size = (uint)(*(int*)((nint)self + 16));
         if (_Count == 0 && _Off <= size)
@@ -2707,9 +2707,9 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe std.cx* IteratorBoolPairInit(std.cx* self, std.cb* _Val1, bool* _Val2)
+    internal static unsafe std.IteratorBoolPair* IteratorBoolPairInit(std.IteratorBoolPair* self, std.cb* _Val1, bool* _Val2)
     {
-        IteratorBoolPairBaseInit((std.cy*)self, ForwardMapIterator(_Val1), ForwardBool(_Val2));
+        IteratorBoolPairBaseInit((std.IteratorBoolPairBase*)self, ForwardMapIterator(_Val1), ForwardBool(_Val2));
         return self;
     }
 
@@ -2730,7 +2730,7 @@ internal partial class Module1
         return ServiceThreadRun((SandboxPIServer*)*(int*)context, context);
     }
 
-    internal static unsafe std.cg._Bxty* ForwardStringBuffer(std.cg._Bxty* _Arg)
+    internal static unsafe std.NarrowStringVal._Bxty* ForwardStringBuffer(std.NarrowStringVal._Bxty* _Arg)
     {
         return _Arg;
     }
@@ -2740,7 +2740,7 @@ internal partial class Module1
         return _Arg;
     }
 
-    internal static unsafe std.ci._Bxty* ForwardWideStringBuffer(std.ci._Bxty* _Arg)
+    internal static unsafe std.WideStringVal._Bxty* ForwardWideStringBuffer(std.WideStringVal._Bxty* _Arg)
     {
         return _Arg;
     }
@@ -2805,9 +2805,9 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe std.cx* IteratorBoolPairMoveInit(std.cx* self, std.cb* _Val1, bool* _Val2)
+    internal static unsafe std.IteratorBoolPair* IteratorBoolPairMoveInit(std.IteratorBoolPair* self, std.cb* _Val1, bool* _Val2)
     {
-        IteratorBoolPairBaseMoveInit((std.cy*)self, MoveMapIterator(_Val1), MoveBool(_Val2));
+        IteratorBoolPairBaseMoveInit((std.IteratorBoolPairBase*)self, MoveMapIterator(_Val1), MoveBool(_Val2));
         return self;
     }
 

@@ -58,9 +58,9 @@ internal partial class Module1
     internal static unsafe int StartSandboxPIServer(HINSTANCE__* instance, ushort* commandLine)
     {
         int exitCode = 1;
-        std.ak line;
-        std.ak name;
-        std.ak pipeName;
+        std.WideString line;
+        std.WideString name;
+        std.WideString pipeName;
         WideStringTidy(&line, false, 0);
         WideStringTidy(&name, false, 0);
         WideStringTidy(&pipeName, false, 0);

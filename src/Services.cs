@@ -118,7 +118,7 @@ internal partial class Module1
     /// A URL or path: a wide string argument, constructed into value.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGetWideString(ipc.WireType* wt, std.ak* value)
+    internal static unsafe bool ArgumentGetWideString(ipc.WireType* wt, std.WideString* value)
     {
         if (MultiTypeGetId((ipc.MultiType*)wt) != (int)ipc.ArgType.WideString)
         {
@@ -147,31 +147,31 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(SaveToSharePointArgument* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(SaveToSharePointArgument* self, std.WideString* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(UrlIsAValidSharePointLocationArgument* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(UrlIsAValidSharePointLocationArgument* self, std.WideString* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(ThereIsALocalLocationArgument* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(ThereIsALocalLocationArgument* self, std.WideString* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(OpenFromExplorerAppArgument* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(OpenFromExplorerAppArgument* self, std.WideString* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ArgumentGet(LaunchUrlArgument* self, std.ak* value)
+    internal static unsafe bool ArgumentGet(LaunchUrlArgument* self, std.WideString* value)
     {
         return ArgumentGetWideString((ipc.WireType*)*(int*)self, value);
     }
@@ -223,7 +223,7 @@ internal partial class Module1
     internal static unsafe uint UnpackArguments(ipc.SaveToSharePointArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         SaveToSharePointArgument argument;
-        std.ak path;
+        std.WideString path;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &path))
         {
             return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
@@ -234,7 +234,7 @@ internal partial class Module1
     internal static unsafe uint UnpackArguments(ipc.UrlIsAValidSharePointLocationArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         UrlIsAValidSharePointLocationArgument argument;
-        std.ak url;
+        std.WideString url;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
             return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
@@ -245,7 +245,7 @@ internal partial class Module1
     internal static unsafe uint UnpackArguments(ipc.ThereIsALocalLocationArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         ThereIsALocalLocationArgument argument;
-        std.ak url;
+        std.WideString url;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
             return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
@@ -256,7 +256,7 @@ internal partial class Module1
     internal static unsafe uint UnpackArguments(ipc.OpenFromExplorerAppArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         OpenFromExplorerAppArgument argument;
-        std.ak path;
+        std.WideString path;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &path))
         {
             return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
@@ -267,7 +267,7 @@ internal partial class Module1
     internal static unsafe uint UnpackArguments(ipc.LaunchUrlArgs* self, int msg_id, ipc.Channel* ch, ipc.WireType** args, int count)
     {
         LaunchUrlArgument argument;
-        std.ak url;
+        std.WideString url;
         if (count != 1 || !ArgumentGet(ArgumentInit(&argument, args[0]), &url))
         {
             return ArgumentsRejected((MessageHandler*)((nint)self - 5), msg_id, count);
@@ -278,7 +278,7 @@ internal partial class Module1
     /// <summary>
     /// Passes a URL or path to the server as a BSTR. The string is released here.
     /// </summary>
-    internal static unsafe uint ServiceCallText(ipc.Channel* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, std.ak* text)
+    internal static unsafe uint ServiceCallText(ipc.Channel* ch, int msg_id, delegate*<global::VelviZoCom.IVelviZoComServer*, void*, int> method, std.WideString* text)
     {
         _bstr_t bstr;
         ushort* wide = SysAllocStringByteLen((sbyte*)WideStringCStr(text), WideStringSize(text) * 2);

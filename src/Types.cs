@@ -28,23 +28,23 @@ namespace std
     /// capacity 20, allocator 24.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 28)]
-    internal struct aj { }
+    internal struct NarrowString { }
 
     /// <summary>
     /// Wide string: the same layout, inline while the capacity is under 8 UTF-16 units.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 28)]
-    internal struct ak { }
+    internal struct WideString { }
 
     [StructLayout(LayoutKind.Sequential, Size = 28)]
-    internal struct cg
+    internal struct NarrowStringVal
     {
         [StructLayout(LayoutKind.Sequential, Size = 16)]
         internal struct _Bxty { }
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 28)]
-    internal struct ci
+    internal struct WideStringVal
     {
         [StructLayout(LayoutKind.Sequential, Size = 16)]
         internal struct _Bxty { }
@@ -199,10 +199,10 @@ namespace std
     /// The pairs of an iterator (0) and an inserted flag (4).
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct cx { }
+    internal struct IteratorBoolPair { }
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct cy { }
+    internal struct IteratorBoolPairBase { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
     internal struct cm { }

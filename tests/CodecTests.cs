@@ -10,8 +10,8 @@ public unsafe class CodecTests
     private static byte[] MixedFrame()
     {
         ipc.Encoder encoder = default;
-        std.aj narrow;
-        std.ak wide;
+        std.NarrowString narrow;
+        std.WideString wide;
         uint size;
         Module1.EncoderInit(&encoder, 5);
         Module1.EncoderPushInt(&encoder, (int)ipc.ArgType.Int);
@@ -78,11 +78,11 @@ public unsafe class CodecTests
         Assert.Equal(7, Module1.RxHandlerMessageId(handler));
         Assert.Equal(5u, Module1.RxHandlerArgumentCount(handler));
         Assert.Equal(42, *(int*)Argument(decoder, 0, (int)ipc.ArgType.Int));
-        std.aj* narrow = (std.aj*)((nint)Argument(decoder, 1, (int)ipc.ArgType.String) + 4);
+        std.NarrowString* narrow = (std.NarrowString*)((nint)Argument(decoder, 1, (int)ipc.ArgType.String) + 4);
         Assert.Equal("narrow", new string(Module1.StringCStr(narrow), 0, (int)Module1.StringSize(narrow)));
-        std.ak* wide = (std.ak*)((nint)Argument(decoder, 2, (int)ipc.ArgType.WideString) + 32);
+        std.WideString* wide = (std.WideString*)((nint)Argument(decoder, 2, (int)ipc.ArgType.WideString) + 32);
         Assert.Equal("wide\u00e9", new string((char*)Module1.WideStringCStr(wide), 0, (int)Module1.WideStringSize(wide)));
-        std.aj* bytes = (std.aj*)((nint)Argument(decoder, 3, (int)ipc.ArgType.ByteArray) + 4);
+        std.NarrowString* bytes = (std.NarrowString*)((nint)Argument(decoder, 3, (int)ipc.ArgType.ByteArray) + 4);
         Assert.Equal(3u, Module1.StringSize(bytes));
         Assert.Equal(new sbyte[] { 1, 0, 2 }, new[] { *Module1.StringAt(bytes, 0), *Module1.StringAt(bytes, 1), *Module1.StringAt(bytes, 2) });
         Assert.Equal(-1, *(int*)Argument(decoder, 4, (int)ipc.ArgType.NullString));

@@ -53,12 +53,12 @@ public unsafe class ContainerTests
         Module1.TreeRelease(map);
     }
 
-    private static string Text(std.aj* s)
+    private static string Text(std.NarrowString* s)
     {
         return new string(Module1.StringCStr(s), 0, (int)Module1.StringSize(s));
     }
 
-    private static string Text(std.ak* s)
+    private static string Text(std.WideString* s)
     {
         return new string((char*)Module1.WideStringCStr(s), 0, (int)Module1.WideStringSize(s));
     }
@@ -70,8 +70,8 @@ public unsafe class ContainerTests
     [Fact]
     public void StringsCrossTheInlineHeapBoundary()
     {
-        std.aj narrow;
-        std.aj copy;
+        std.NarrowString narrow;
+        std.NarrowString copy;
         Module1.StringTidy(&narrow, false, 0);
         fixed (byte* chars = System.Text.Encoding.ASCII.GetBytes("0123456789abcdef"))
         {
@@ -87,11 +87,11 @@ public unsafe class ContainerTests
         Assert.Equal("01256789abcdef", Text(&copy));
         Module1.StringAssignRange(&narrow, &narrow, 2, 3);
         Assert.Equal("256", Text(&narrow));
-        std.aj* copied = &copy;
+        std.NarrowString* copied = &copy;
         Assert.Throws<ArgumentOutOfRangeException>(() => Module1.StringErase(copied, 15, 1));
 
-        std.ak wide;
-        std.ak tail;
+        std.WideString wide;
+        std.WideString tail;
         Module1.WideStringTidy(&wide, false, 0);
         Module1.WideStringTidy(&tail, false, 0);
         fixed (char* chars = "abcdefgh")
